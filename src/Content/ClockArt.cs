@@ -96,7 +96,7 @@ public static class ClockArt
         return new RawImage(raw, w, h);
     }
 
-    static float M(SKFont f, string s) { using var p = new SKPaint(f); return p.MeasureText(s); }
+    static float M(SKFont f, string s) => f.MeasureText(s);
     static void Draw(SKCanvas cv, string s, float x, float y, SKFont f, SKPaint p, float spacing)
     {
         if (spacing <= 0) { cv.DrawText(s, x, y, f, p); return; }

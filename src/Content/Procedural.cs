@@ -24,8 +24,7 @@ public static class Procedural
         for(int s=0;s<subdiv;s++){var nf=new List<(int,int,int)>();foreach(var (p,q,r) in faces){var a=Mid(p,q);var b=Mid(q,r);var c=Mid(r,p);nf.Add((p,a,c));nf.Add((q,b,a));nf.Add((r,c,b));nf.Add((a,b,c));}faces=nf;}
         var m=new MeshData();
         foreach(var v in verts)m.Add(new Vertex(v,v,Vector2.Zero,Vector4.One,Vector4.Zero));
-        // Indices are written as (a,c,b), the reverse of the face table's order.
-        foreach(var (a,b,c) in faces)m.Tri((uint)a,(uint)c,(uint)b);
+        foreach(var (a,b,c) in faces)m.Tri((uint)a,(uint)b,(uint)c);
         return m;
     }
 

@@ -13,12 +13,12 @@ public static class StatsArt
         // renders.
         using var tf = SKTypeface.FromFamilyName("Consolas") ?? SKTypeface.Default;
         using var font = new SKFont(tf, px) { Edging = SKFontEdging.Antialias, Subpixel = true };
-        using var head = new SKPaint(font) { IsAntialias = true, Color = new SKColor(225, 245, 250) };
-        using var body = new SKPaint(font) { IsAntialias = true, Color = new SKColor(150, 205, 215) };
+        using var head = new SKPaint { IsAntialias = true, Color = new SKColor(225, 245, 250) };
+        using var body = new SKPaint { IsAntialias = true, Color = new SKColor(150, 205, 215) };
         float row = px * 1.3f, pad = px * 0.7f;
-        // The width is measured with the head paint only; both paints share the same font, so body
-        // lines measure the same.
-        float w = 0; foreach (var l in lines) w = MathF.Max(w, head.MeasureText(l));
+        // The width is measured with the font both paints draw with, so head and body lines measure
+        // the same.
+        float w = 0; foreach (var l in lines) w = MathF.Max(w, font.MeasureText(l));
         // The last row needs only px of height, not a full row, so (row - px) is taken back off.
         // Example: px 20, 3 lines gives row 26, pad 14, H = 78 + 28 - 6 = 100.
         int W = (int)MathF.Ceiling(w + pad * 2), H = (int)MathF.Ceiling(row * lines.Length + pad * 2 - (row - px));

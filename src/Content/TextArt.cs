@@ -19,14 +19,14 @@ public static class TextArt
 
         using var tf = Face(family, false);
         using var font = new SKFont(tf, pxHeight) { Edging = SKFontEdging.Antialias, Subpixel = true };
-        using var paint = new SKPaint(font) { IsAntialias = true, Color = SKColors.White };
+        using var paint = new SKPaint { IsAntialias = true, Color = SKColors.White };
         float row = pxHeight * 1.18f;
         // The glow margin is padded on every side. Example: 100 px with a 0.18 radius gives a 53
         // px margin.
         float glow = pxHeight * (0.35f + glowRadius), spacing = pxHeight * letterSpacing;
 
         // Spacing is added between glyphs only, hence Length - 1; an empty line measures 0.
-        float measure(string l) => l.Length == 0 ? 0 : paint.MeasureText(l) + spacing * (l.Length - 1);
+        float measure(string l) => l.Length == 0 ? 0 : font.MeasureText(l) + spacing * (l.Length - 1);
         float maxLine = lines.Max(measure);
         // Lines wider than maxWidth are clipped, because the width is capped but the text is still
         // centred on W.
@@ -51,7 +51,7 @@ public static class TextArt
                     // Glyphs are drawn one at a time so letterSpacing can be inserted; pair
                     // kerning between letters is lost.
                     c.DrawText(s, x, y, font, paint);
-                    x += paint.MeasureText(s) + spacing;
+                    x += font.MeasureText(s) + spacing;
                 }
             }
         }
@@ -103,7 +103,7 @@ public static class TextArt
         // mind holds each ink sample's squared distance to its nearest chosen point, updated only
         // against the newest pick. That keeps each round at O(ink).
         var mind = new float[ink.Count];
-        Array.Fill(mind, float.MaxValue);
+        mind.AsSpan().Fill(float.MaxValue);
         // The result is capped at the number of ink samples. A count of 0 or less still returns
         // the single seed point.
         for (int n = 1; n < Math.Min(count, ink.Count); n++)

@@ -6,6 +6,7 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.D3DCompiler;
 using Vortice.Mathematics;
+using Reef.Content;
 using Color = System.Drawing.Color;
 
 namespace Reef.Engine;
@@ -27,6 +28,41 @@ public sealed class Gpu : IDisposable
 
     /// <summary>Adapter the caller wants (from launch settings). Falls back to automatic pick.</summary>
     public static string? PreferAdapter;
+
+    public Gpu()
+    {
+        Factory = DXGI.CreateDXGIFactory1<IDXGIFactory2>();
+        using var adapter = PickAdapter(Factory);
+        // A given adapter needs DriverType.Unknown; without one the system's default hardware device is made.
+        D3D11.D3D11CreateDevice(adapter, adapter == null ? DriverType.Hardware : DriverType.Unknown, DeviceCreationFlags.BgraSupport,
+            new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out Device, out Ctx).CheckError();
+        AdapterName = adapter?.Description1.Description ?? "default";
+        VideoMemory = (long)(adapter?.Description1.DedicatedVideoMemory ?? 0);
+
+        ID3D11SamplerState Sampler(Filter f, TextureAddressMode a, uint aniso = 1, ComparisonFunction cmp = ComparisonFunction.Never)
+            => Device.CreateSamplerState(new SamplerDescription(f, a, a, a) { MaxAnisotropy = aniso, ComparisonFunc = cmp });
+        LinearWrap = Sampler(Filter.MinMagMipLinear, TextureAddressMode.Wrap);
+        LinearClamp = Sampler(Filter.MinMagMipLinear, TextureAddressMode.Clamp);
+        PointClamp = Sampler(Filter.MinMagMipPoint, TextureAddressMode.Clamp);
+        AnisoWrap = Sampler(Filter.Anisotropic, TextureAddressMode.Wrap, 8);
+        ShadowCmp = Sampler(Filter.ComparisonMinMagMipLinear, TextureAddressMode.Clamp, cmp: ComparisonFunction.LessEqual);
+
+        Opaque = Device.CreateBlendState(new BlendDescription(Blend.One, Blend.Zero));
+        AlphaBlend = Device.CreateBlendState(new BlendDescription(Blend.SourceAlpha, Blend.InverseSourceAlpha));
+        Additive = Device.CreateBlendState(new BlendDescription(Blend.SourceAlpha, Blend.One));
+        PremulAlpha = Device.CreateBlendState(new BlendDescription(Blend.One, Blend.InverseSourceAlpha));
+        AlphaToCoverage = Device.CreateBlendState(new BlendDescription(Blend.One, Blend.Zero) { AlphaToCoverageEnable = true });
+
+        CullNone = Device.CreateRasterizerState(new RasterizerDescription(CullMode.None, FillMode.Solid));
+        CullBack = Device.CreateRasterizerState(new RasterizerDescription(CullMode.Back, FillMode.Solid));
+        CullNoneScissor = Device.CreateRasterizerState(new RasterizerDescription(CullMode.None, FillMode.Solid) { ScissorEnable = true });
+        // Depth bias keeps surfaces from shadowing themselves (acne).
+        ShadowRaster = Device.CreateRasterizerState(new RasterizerDescription(CullMode.None, FillMode.Solid) { DepthBias = 1000, SlopeScaledDepthBias = 2f });
+
+        DepthDefault = Device.CreateDepthStencilState(new DepthStencilDescription(true, DepthWriteMask.All, ComparisonFunction.LessEqual));
+        DepthRead = Device.CreateDepthStencilState(new DepthStencilDescription(true, DepthWriteMask.Zero, ComparisonFunction.LessEqual));
+        DepthOff = Device.CreateDepthStencilState(new DepthStencilDescription(false, DepthWriteMask.Zero, ComparisonFunction.Always));
+    }
 
     /// <summary>All adapters and their attached outputs, e.g. "[NVIDIA RTX 4090: \\.\DISPLAY1 \\.\DISPLAY2]".</summary>
     public static string Topology()
@@ -266,15 +302,15 @@ public sealed class Gpu : IDisposable
         public void Dispose() { Srv?.Dispose(); Texture?.Dispose(); }
     }
 
-    public unsafe Tex TextureFromBgra(byte[] bgra, int w, int h, bool srgb = true, bool mips = true)
+    public unsafe Tex TextureFromBgra(byte[] bgra, int w, int h, bool srgb = true, bool generateMips = true)
     {
         var fmt = srgb ? Format.B8G8R8A8_UNorm_SRgb : Format.B8G8R8A8_UNorm;
         // Full chain down to 1x1: max(w, h) = 300 gives 1 + floor(log2 300) = 9 levels.
-        uint mipCount = mips ? (uint)(1 + System.Math.Floor(System.Math.Log2(System.Math.Max(w, h)))) : 1;
+        uint mipCount = generateMips ? (uint)(1 + System.Math.Floor(System.Math.Log2(System.Math.Max(w, h)))) : 1;
         var td = new Texture2DDescription(fmt, (uint)w, (uint)h, 1, mipCount,
-            mips ? BindFlags.ShaderResource | BindFlags.RenderTarget : BindFlags.ShaderResource,
+            generateMips ? BindFlags.ShaderResource | BindFlags.RenderTarget : BindFlags.ShaderResource,
             ResourceUsage.Default, CpuAccessFlags.None, 1, 0,
-            mips ? ResourceOptionFlags.GenerateMips : ResourceOptionFlags.None);
+            generateMips ? ResourceOptionFlags.GenerateMips : ResourceOptionFlags.None);
         var tex = Device.CreateTexture2D(td);
         // upload mip 0
         fixed (byte* src = bgra)
@@ -284,7 +320,7 @@ public sealed class Gpu : IDisposable
             Ctx.UpdateSubresource(tex, 0, null, (nint)src, (uint)(w * 4), 0);
         }
         var srv = Device.CreateShaderResourceView(tex);
-        if (mips) Ctx.GenerateMips(srv);
+        if (generateMips) Ctx.GenerateMips(srv);
         return new Tex { Texture = tex, Srv = srv, Width = w, Height = h };
     }
 

@@ -804,7 +804,7 @@ public sealed class Host : IDisposable
             if (key == 84) _aq.Text.ShowNow(_aq.School); // T: show the tank's text now
             // Any other time mode, including a timed one, goes to night first.
             if (key == 78) _s.Time = _s.Time == TimeMode.AlwaysNight ? TimeMode.AlwaysDay
-                : _s.Time == TimeMode.AlwaysDay ? TimeMode.AlwaysSunset : TimeMode.AlwaysNight; // N: cycle day, sunset, night
+                : _s.Time == TimeMode.AlwaysDay ? TimeMode.AlwaysDusk : TimeMode.AlwaysNight; // N: cycle day, sunset, night
         }
         return DefWindowProcW(hwnd, msg, wParam, lParam);
     }
@@ -835,7 +835,7 @@ public sealed class Host : IDisposable
         }
         if (_o.Hour != null)
             _s.Time = _o.Hour.Value < 5f || _o.Hour.Value > 21f
-                ? TimeMode.AlwaysNight : _o.Hour.Value > 17.5f ? TimeMode.AlwaysSunset : TimeMode.AlwaysDay;
+                ? TimeMode.AlwaysNight : _o.Hour.Value > 17.5f ? TimeMode.AlwaysDusk : TimeMode.AlwaysDay;
         if (_o.Quality != null)
         {
             var lq = _o.Quality.ToLowerInvariant();

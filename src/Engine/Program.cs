@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Reflection;
+using Reef.UI;
 
 namespace Reef.Engine;
 
@@ -53,5 +54,27 @@ public static class Resources
         // A Bitmap built from a stream needs that stream to stay open, so a copy is returned and
         // the stream can be closed.
         return new Bitmap(bitmap); // detach from the stream
+    }
+}
+
+public static class Program
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        var o = Options.Parse(args);
+        if (o.Mode != Mode.Settings)
+        {
+            using var host = new Host(o);
+            host.Run();
+            return;
+        }
+        Application.EnableVisualStyles();
+        // A DPI change closes the window with Reopen set; it comes back sized for its new screen.
+        do
+        {
+            SettingsForm.Reopen = false;
+            Application.Run(new SettingsForm());
+        } while (SettingsForm.Reopen);
     }
 }

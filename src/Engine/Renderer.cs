@@ -762,7 +762,7 @@ public sealed class Renderer : IDisposable
             foreach (var o in aq.Text.Overlays)
             {
                 var tex = TextTexture(o.Key, o.Make, aq.Time);
-                _g.Upload(_overlayCB, new OverlayCB { ORect = new(o.Rect.X, o.Rect.Y, o.Rect.W, o.Rect.H), OColor = new(o.Color, o.Opacity), OStyle = new((float)o.Style, 0, 1, o.Scroll), OTarget = new(_ow, _oh, 0, 0) });
+                _g.Upload(_overlayCB, new OverlayCB { ORect = new(o.Rect.X, o.Rect.Y, o.Rect.Width, o.Rect.Height), OColor = new(o.Color, o.Opacity), OStyle = new((float)o.Style, 0, 1, o.Scroll), OTarget = new(_ow, _oh, 0, 0) });
                 _c.VSSetConstantBuffer(2, _overlayCB); _c.PSSetConstantBuffer(2, _overlayCB);
                 _c.PSSetShaderResource(0, tex.Srv);
                 _c.Draw(4, 0);

@@ -315,7 +315,7 @@ public sealed class SettingsForm : Form
         {
             // The DPI message is marked as handled and returns before base.WndProc, so WinForms
             // never rescales the form or its Direct3D child surfaces.
-            m.Result = 0;
+            m.Result = IntPtr.Zero;
             // Reopening from inside the messages crashed Direct3D again; by the time the size
             // message is delivered the window is on its new monitor, so reopen then.
             if (m.Msg == 0x2E0 && !_moving) BeginInvoke(new System.Action(ReopenIfScreenChanged));

@@ -433,7 +433,7 @@ public sealed class TextFx
         if (!_s.Text.FishSchool) return;
         // Only small schoolers (length up to 0.20) take part; below 30 of them no text forms and
         // the fish stay free.
-        var group = school.Groups.Where(g => school.Species[g.Species].Behavior == Behaviour.Schooler
+        var group = school.Groups.Where(g => school.Species[g.Species].Behavior == Behavior.School
                                           && school.Species[g.Species].Length <= 0.20f)
                              .SelectMany(g => g.Members).ToList();
         if (group.Count < 30) return;

@@ -1,0 +1,2 @@
+namespace Reef.Render { }
+namespace Reef.Rendering { }
