@@ -55,7 +55,6 @@ public record struct SamplerDescription(Filter Filter, TextureAddressMode Addres
 public record struct BlendDescription(Blend SourceBlend, Blend DestinationBlend)
 {
     public bool AlphaToCoverageEnable { get; set; }
-    public readonly bool BlendEnable => SourceBlend != Blend.One || DestinationBlend != Blend.Zero;
 }
 public record struct RasterizerDescription(CullMode CullMode, FillMode FillMode)
 {
@@ -133,15 +132,10 @@ public sealed class ID3D11Texture3D : ID3D11Resource
     public Texture3DDescription Description { get; }
 }
 
-public class ID3D11View : ID3D11DeviceChild
-{
-    public ID3D11Resource Resource { get; internal set; } = null!;
-}
-
-public sealed class ID3D11ShaderResourceView : ID3D11View { }
-public sealed class ID3D11RenderTargetView : ID3D11View { }
-public sealed class ID3D11DepthStencilView : ID3D11View { }
-public sealed class ID3D11UnorderedAccessView : ID3D11View { }
+public sealed class ID3D11ShaderResourceView : ID3D11DeviceChild { }
+public sealed class ID3D11RenderTargetView : ID3D11DeviceChild { }
+public sealed class ID3D11DepthStencilView : ID3D11DeviceChild { }
+public sealed class ID3D11UnorderedAccessView : ID3D11DeviceChild { }
 
 public static class D3D11
 {
@@ -174,10 +168,10 @@ public sealed class ID3D11Device : ID3D11DeviceChild
     public ID3D11Texture2D CreateTexture2D(ref Texture2DDescription description) => new(description);
     public ID3D11Texture3D CreateTexture3D(Texture3DDescription description) => new(description);
 
-    public ID3D11ShaderResourceView CreateShaderResourceView(ID3D11Resource resource, ShaderResourceViewDescription? description = null) => new() { Resource = resource };
-    public ID3D11RenderTargetView CreateRenderTargetView(ID3D11Resource resource) => new() { Resource = resource };
-    public ID3D11DepthStencilView CreateDepthStencilView(ID3D11Resource resource, DepthStencilViewDescription description) => new() { Resource = resource };
-    public ID3D11UnorderedAccessView CreateUnorderedAccessView(ID3D11Resource resource) => new() { Resource = resource };
+    public ID3D11ShaderResourceView CreateShaderResourceView(ID3D11Resource resource, ShaderResourceViewDescription? description = null) => new();
+    public ID3D11RenderTargetView CreateRenderTargetView(ID3D11Resource resource) => new();
+    public ID3D11DepthStencilView CreateDepthStencilView(ID3D11Resource resource, DepthStencilViewDescription description) => new();
+    public ID3D11UnorderedAccessView CreateUnorderedAccessView(ID3D11Resource resource) => new();
 
     public ID3D11VertexShader CreateVertexShader(byte[] shaderBytecode) => new();
     public ID3D11PixelShader CreatePixelShader(byte[] shaderBytecode) => new();

@@ -3,9 +3,9 @@
 // and a WinForms control's handle (the settings preview panel) answers through that control. The
 // desktop has one "Progman" window; the monitors come from REEF_SCREENS (--layout syntax, default
 // one 1920x1080) at 60 Hz; the machine is on AC power. PeekMessageW delivers the scripted input of
-// REEF_INPUT (key names or codes, "move" for a mouse move, comma or semicolon separated, one item
-// a second from the first window's creation; a blank item waits) to the focused window, or else
-// the first window created, on that window's own thread.
+// REEF_INPUT (key names or codes, "move" for a mouse move, comma or semicolon separated; each item
+// a second after the one before, the first a second after the first window is created; a blank
+// item waits) to the focused window, or else the first window created, on that window's thread.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -30,7 +30,7 @@ public static partial class Win32
     private static readonly List<MonitorInfo> s_screens = Monitors.Parse(Environment.GetEnvironmentVariable("REEF_SCREENS") ?? "1920x1080");
     private static readonly string[] s_input = (Environment.GetEnvironmentVariable("REEF_INPUT") ?? "").Split(',', ';');
     private static nint s_next = 0x10000, s_focus, s_foreground, s_first, s_cursor;
-    private static long s_firstAt;
+    private static long s_inputDue;
     private static int s_inputNext, s_cursorCount;
     private static POINT s_cursorPos;
 
@@ -123,7 +123,7 @@ public static partial class Win32
             nint hwnd = NewHandle();
             s_windows[hwnd] = new Window { Class = className, Title = title, Parent = parent, Thread = Environment.CurrentManagedThreadId,
                                            Rect = new RECT { Left = x, Top = y, Right = x + w, Bottom = y + h } };
-            if (s_first == 0) { s_first = hwnd; s_firstAt = Stopwatch.GetTimestamp(); }
+            if (s_first == 0) { s_first = hwnd; s_inputDue = Stopwatch.GetTimestamp() + Stopwatch.Frequency; }
             return hwnd;
         }
     }
@@ -227,8 +227,9 @@ public static partial class Win32
         {
             nint to = s_windows.ContainsKey(s_focus) ? s_focus : s_first;
             if (s_inputNext >= s_input.Length || !s_windows.TryGetValue(to, out var w) || w.Thread != Environment.CurrentManagedThreadId
-                || Stopwatch.GetElapsedTime(s_firstAt).TotalSeconds < s_inputNext) return false;
-            string item = s_input[(remove & PM_REMOVE) != 0 ? s_inputNext++ : s_inputNext].Trim();
+                || Stopwatch.GetTimestamp() < s_inputDue) return false;
+            string item = s_input[s_inputNext].Trim();
+            if ((remove & PM_REMOVE) != 0) { s_inputNext++; s_inputDue = Stopwatch.GetTimestamp() + Stopwatch.Frequency; }
             msg = new MSG { Hwnd = to, Time = (uint)Environment.TickCount, Pt = s_cursorPos };
             if (item.Equals("move", StringComparison.OrdinalIgnoreCase))
             {

@@ -20,11 +20,11 @@ public sealed class Page : Panel
 
     public Page()
     {
-        Dock = DockStyle.Fill; AutoScroll = true; Width = NextWidth;
+        Dock = DockStyle.Fill; AutoScroll = true; AutoScrollMargin = new Size(0, 20); Width = NextWidth;
         BackColor = Theme.Panel; ForeColor = Theme.Text; Font = Theme.Body;
     }
 
-    private int RowWidth => (int)(ClientSize.Width / _k) - 2 * Pad;
+    private int RowWidth => (int)(DisplayRectangle.Width / _k) - 2 * Pad;     // the width inside the scroll bar
 
     public void Header(string title, string? subtitle = null)
     {

@@ -41,8 +41,8 @@ public sealed class Aquarium
     public void Layout(List<MonitorInfo> monitors, int w, int h, float renderScale)
     {
         Rig.Build(monitors, w, h, renderScale);
-        // the height the shaders draw the water surface at
-        Reef.Build(Rig, 4.7f);
+        // the water surface, above the floor in view
+        Reef.Build(Rig, 5.4f);
         School.Populate(Rig, Reef, Settings.FishDensity, Settings.SpeciesEnabled);
         Events.Init(Rig, Reef);
         Particles.Init(Rig, Reef, Settings);

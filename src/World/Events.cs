@@ -281,8 +281,8 @@ public sealed class Events
             float x = (-1 + 2 * f) * hw * dir + R(-0.6f, 0.6f);
             float floor = _reef.Floor(x, z);
             // Keeps the body 0.6 plus 15% of its length above the floor and 0.8 below the surface.
-            // Math.Clamp throws if the floor bound ends up above the surface bound.
-            float y = Math.Clamp(speed + R(-1.2f, 1.2f), floor + 0.6f + len * 0.15f, _reef.SurfaceY - 0.8f);
+            // Where the floor rises too near the surface (the whale's far pass), the surface bound wins.
+            float y = Math.Clamp(speed + R(-1.2f, 1.2f), MathF.Min(floor + 0.6f + len * 0.15f, _reef.SurfaceY - 0.8f), _reef.SurfaceY - 0.8f);
             pts.Add(new Vector3(x, y, z));
         }
         float endz = Math.Clamp(height + R(-2, 2), minz, maxz);

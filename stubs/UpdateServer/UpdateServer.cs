@@ -28,11 +28,11 @@ public sealed class UpdateServer : IDisposable
         Task.Run(Serve);
     }
 
-    /// <summary>Serves until the process is stopped.</summary>
-    public static void Run(string folder, int port)
+    /// <summary>Serves the folder (first argument) on the port (second, 8777 if none) until stopped.</summary>
+    public static void Main(string[] args)
     {
-        using var s = new UpdateServer(folder, port);
-        Console.WriteLine("update server on " + s.Url + " serving " + Path.GetFullPath(folder));
+        using var s = new UpdateServer(args[0], args.Length > 1 ? int.Parse(args[1]) : 8777);
+        Console.WriteLine("update server on " + s.Url + " serving " + Path.GetFullPath(args[0]));
         Thread.Sleep(Timeout.Infinite);
     }
 
