@@ -28,14 +28,18 @@ namespace Reef
         {
             string from = AppContext.BaseDirectory, to = Path.GetDirectoryName(ScrPath)!;
             string exe = Path.GetFullPath(typeof(Installer).Assembly.Location);
-            foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            // Run from the installed copy itself, the files are already in place.
+            if (exe != Path.GetFullPath(ScrPath))
             {
-                if (Path.GetFullPath(f) == exe) continue;
-                var dest = Path.Combine(to, f.Substring(from.Length).TrimStart(Path.DirectorySeparatorChar));
-                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                File.Copy(f, dest, true);
+                foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+                {
+                    if (Path.GetFullPath(f) == exe) continue;
+                    var dest = Path.Combine(to, f.Substring(from.Length).TrimStart(Path.DirectorySeparatorChar));
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                    File.Copy(f, dest, true);
+                }
+                File.Copy(exe, ScrPath, true);
             }
-            File.Copy(exe, ScrPath, true);
             using (var k = Registry.CurrentUser.CreateSubKey(DesktopKey)!)
             {
                 k.SetValue("SCRNSAVE.EXE", ScrPath);

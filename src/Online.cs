@@ -46,8 +46,10 @@ public static class Online
         {
             try
             {
+                // A failed check-in doesn't keep the update answer away.
                 if (s.ShareUsage)
-                    (await Http.PostAsync(Base + "checkin", new StringContent(Usage(kind, s, adapter), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                    try { (await Http.PostAsync(Base + "checkin", new StringContent(Usage(kind, s, adapter), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode(); }
+                    catch (Exception e) { Log.Write("online check-in: " + e.Message); }
                 if (!check) return;
                 string json = await Http.GetStringAsync($"{Base}check?v={Uri.EscapeDataString(Version)}&kind={Uri.EscapeDataString(kind)}");
                 Current = JsonSerializer.Deserialize<Answer>(json, Json) ?? new();

@@ -114,11 +114,13 @@ public sealed class ReefSettings
     /// <summary>A missing or unreadable file gives the defaults.</summary>
     public static ReefSettings Load(string? path = null)
     {
-        ReefSettings s;
-        try { s = JsonSerializer.Deserialize<ReefSettings>(File.ReadAllText(path ?? FilePath), Json) ?? new(); }
-        catch { s = new(); }
-        s.Sanitize();
-        return s;
+        try
+        {
+            var s = JsonSerializer.Deserialize<ReefSettings>(File.ReadAllText(path ?? FilePath), Json) ?? new();
+            s.Sanitize();
+            return s;
+        }
+        catch { return new(); }
     }
 
     /// <summary>Written through a temporary file, so a watcher never reads half a file.</summary>
