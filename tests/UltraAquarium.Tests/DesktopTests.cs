@@ -5,8 +5,15 @@ using Reef.Engine;
 
 namespace Reef.Tests;
 
+/// <summary>
+/// The reef's window modes run by Host on a thread, as Program.Main runs them. Keys go in through the
+/// Win32 stand-in's message path; the running flag and the scene are read by reflection (no public view).
+/// </summary>
 public class DesktopTests
 {
+    private static readonly FieldInfo Running = typeof(Host).GetField("_running", BindingFlags.NonPublic | BindingFlags.Instance)!;
+    private static readonly FieldInfo Scene = typeof(Host).GetField("_aq", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
     [Fact]
     public void LayoutPlacesScreensSideBySideAndSelectionFallsBackToAll()
     {
@@ -23,52 +30,88 @@ public class DesktopTests
     }
 
     [Fact]
-    public void ScreensaverIgnoresAKeyInItsFirstSecondAndClosesOnOneAfter()
+    public void ScreensaverIgnoresAKeyInItsFirstSecondFeedsOnTheFeedKeyAndClosesOnAnotherKey()
     {
-        var host = new Host(new Options { Mode = Mode.Full, SettingsObj = new ReefSettings { QualityLevel = 1, FishDensity = .2f, FeedKey = 'F' } });
+        var host = new Host(new Options { Mode = Mode.Full, SettingsObj = Light() });
         var started = Stopwatch.StartNew();
-        var run = new Thread(() => { using (host) host.Run(); });
-        run.Start();
-        nint hwnd = 0;
-        while (hwnd == 0 && started.Elapsed.TotalSeconds < 5) { Thread.Sleep(2); hwnd = Win32.FindWindowW("ValdaroUltraAquarium", "Ultra Aquarium"); }
-        Assert.NotEqual(0, hwnd);
-        Key(hwnd, Keys.Space);
-        double sentAt = started.Elapsed.TotalSeconds; Console.WriteLine("sentAt " + sentAt);
-        var running = typeof(Host).GetField("_running", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        Assert.True((bool)running.GetValue(host)!, $"closed by a key {sentAt:F2} s after start");
+        var run = Start(host);
+        try
+        {
+            nint hwnd = Window("Ultra Aquarium");
+            Key(hwnd, Keys.Space);
+            Assert.True((bool)Running.GetValue(host)!, $"closed by a key {started.Elapsed.TotalSeconds:F2} s after start");
 
-        while (started.Elapsed.TotalSeconds < 1.2) Thread.Sleep(20);
+            while (started.Elapsed.TotalSeconds < 1.2) Thread.Sleep(20);
+            long log0 = LogLength();
+            Key(hwnd, Keys.F);
+            Assert.True((bool)Running.GetValue(host)!);
+            Assert.Contains("fed the fish (key)", LogSince(log0));
+            Key(hwnd, Keys.Space);
+            Assert.True(run.Join(30000));
+        }
+        finally { host.Stop(); run.Join(30000); }
+    }
+
+    [Fact]
+    public void WatchWindowKeysCycleTheTimeToggleStatsAndEscCloses()
+    {
+        var s = Light();
+        var host = new Host(new Options { Mode = Mode.Window, SettingsObj = s });
+        var run = Start(host);
+        try
+        {
+            nint hwnd = Window("Ultra Aquarium (Esc closes)");
+            Assert.True(SpinWait.SpinUntil(() => Scene.GetValue(host) != null, 30000));   // the window is the host's by then
+            var times = new List<TimeMode>();
+            for (int i = 0; i < 3; i++) { Key(hwnd, Keys.N); times.Add(s.Time); }
+            Assert.Equal([TimeMode.AlwaysNight, TimeMode.AlwaysDay, TimeMode.AlwaysDusk], times);
+            Key(hwnd, Keys.S);
+            Assert.True(s.ShowStats);
+            Key(hwnd, Keys.Escape);
+            Assert.True(run.Join(30000));
+        }
+        finally { host.Stop(); run.Join(30000); }
+    }
+
+    [Fact]
+    public void PreviewDrawsAtItsPanelsSizeUntilThePanelIsGone()
+    {
+        Light().Save();
+        using var form = new Form();
+        var panel = new Panel { Width = 320, Height = 200 };
+        form.Controls.Add(panel);
+        form.Show();
         long log0 = LogLength();
-        Key(hwnd, Keys.F);
-        Assert.True((bool)running.GetValue(host)!);
-        Assert.Contains("fed the fish (key)", LogSince(log0));
-        Key(hwnd, Keys.Space);
-        Assert.True(run.Join(30000));
+        var host = new Host(Options.Parse(["/p", panel.Handle.ToString()]));
+        var run = Start(host);
+        try
+        {
+            WaitFor(log0, "client 320x200", 1);
+            panel.Dispose();
+            Assert.True(run.Join(30000));
+        }
+        finally { host.Stop(); run.Join(30000); }
     }
 
     [Fact]
     public void WallpaperRebuildsOnAStructuralChangeAndRelaysOutOnATextChange()
     {
-        var s = new ReefSettings { QualityLevel = 1, FishDensity = .2f, AdaptiveResolution = false };
+        var s = Light();
         s.Save();
-        string? trayTest = Environment.GetEnvironmentVariable("REEF_TRAYTEST");
-        Environment.SetEnvironmentVariable("REEF_TRAYTEST", null);
         long log0 = LogLength();
         var host = new Host(new Options { Mode = Mode.Wallpaper, SettingsObj = s });
-        var run = new Thread(() => { using (host) host.Run(); });
-        var scene = typeof(Host).GetField("_aq", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        host.RequestRebuild();   // served by the loop's first frame, after the file's time is noted
+        var run = Start(host);
         try
         {
-            host.RequestRebuild();   // served by the loop's first frame, after the file's time is noted
-            run.Start();
             WaitFor(log0, "rebuilt at quality", 1);
-            var before = scene.GetValue(host);
+            var before = Scene.GetValue(host);
 
             var change = s.Clone();
             change.FishDensity = .5f;
             change.Save();
             WaitFor(log0, "settings applied live", 1);
-            var rebuilt = (World.Aquarium)scene.GetValue(host)!;
+            var rebuilt = (World.Aquarium)Scene.GetValue(host)!;
             Assert.NotSame(before, rebuilt);
             Assert.Equal(.5f, s.FishDensity);
 
@@ -76,16 +119,46 @@ public class DesktopTests
             change.Text.Message = "hello reef";
             change.Save();
             WaitFor(log0, "settings applied live", 2);
-            Assert.Same(rebuilt, scene.GetValue(host));
+            Assert.Same(rebuilt, Scene.GetValue(host));
             Assert.NotSame(view, rebuilt.Rig.Views[0]);
             Assert.Equal("hello reef", s.Text.Message);
         }
-        finally
+        finally { host.Stop(); run.Join(30000); }
+    }
+
+    [Fact]
+    public void TrayItemsActAndTheTraysOwnSaveIsNotReplayed()
+    {
+        Light().Save();
+        long log0 = LogLength();
+        Environment.SetEnvironmentVariable("REEF_TRAYTEST", "Time of day/Night;Turn off");   // one click every 3 s
+        var host = new Host(Options.Parse(["/wallpaper"]));
+        var run = Start(host);
+        try
         {
-            host.Stop();
-            run.Join(30000);
-            Environment.SetEnvironmentVariable("REEF_TRAYTEST", trayTest);
+            Assert.True(run.Join(30000));
+            Assert.Equal(TimeMode.AlwaysNight, ReefSettings.Load().Time);
+            Assert.DoesNotContain("settings applied live", LogSince(log0));
         }
+        finally { Environment.SetEnvironmentVariable("REEF_TRAYTEST", null); host.Stop(); run.Join(30000); }
+    }
+
+    private static ReefSettings Light() => new() { QualityLevel = 1, FishDensity = .2f, AdaptiveResolution = false, FeedKey = 'F' };
+
+    private static Thread Start(Host host)
+    {
+        var t = new Thread(() => { using (host) host.Run(); }) { IsBackground = true };
+        t.Start();
+        return t;
+    }
+
+    private static nint Window(string title)
+    {
+        var sw = Stopwatch.StartNew();
+        nint h = 0;
+        while (h == 0 && sw.Elapsed.TotalSeconds < 10) { Thread.Sleep(2); h = Win32.FindWindowW("ValdaroUltraAquarium", title); }
+        Assert.NotEqual(0, h);
+        return h;
     }
 
     private static void Key(nint hwnd, Keys key) => Win32.SendMessageTimeoutW(hwnd, Win32.WM_KEYDOWN, (nint)key, 1, 0, 1000, out _);
@@ -99,12 +172,10 @@ public class DesktopTests
         return new StreamReader(f).ReadToEnd();
     }
 
-    private static int Count(string text, string line) => text.Split('\n').Count(l => l.Contains(line));
-
     private static void WaitFor(long offset, string line, int count)
     {
         var sw = Stopwatch.StartNew();
-        while (Count(LogSince(offset), line) < count)
+        while (LogSince(offset).Split('\n').Count(l => l.Contains(line)) < count)
         {
             Assert.True(sw.Elapsed.TotalSeconds < 30, $"no '{line}' (x{count}) in the log:\n" + LogSince(offset));
             Thread.Sleep(50);

@@ -118,10 +118,16 @@ public class OnlineTests : IDisposable
         Site("99.1.0");
         Check(new ReefSettings());
         _server.Dispose();
-        string[] LogLines() => File.Exists(Log.PathName) ? File.ReadAllLines(Log.PathName) : [];
-        int lines = LogLines().Length;
+        // Read with the log left writable, so the line waited for can still be written.
+        string LogText()
+        {
+            if (!File.Exists(Log.PathName)) return "";
+            using var f = new FileStream(Log.PathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return new StreamReader(f).ReadToEnd();
+        }
+        int before = LogText().Length;
         Online.CheckIn("settings", new ReefSettings(), null, true);
-        Assert.True(SpinWait.SpinUntil(() => LogLines().Skip(lines).Any(l => l.Contains("online:")), 15000), "no log line");
+        Assert.True(SpinWait.SpinUntil(() => LogText().Substring(before).Contains("online:"), 15000), "no log line");
         Assert.Equal(("Hello from the maker", "99.1.0"), (Online.Current.Note, Online.Current.LatestVersion));
     }
 }

@@ -22,8 +22,7 @@ public class SettingsWindowTests : IDisposable
 
     public void Dispose()
     {
-        _form.Close();
-        _form.Dispose();
+        _form.Dispose();   // no Close: after a failed step it would stop on the unsaved-changes question
         using var k = Registry.CurrentUser.CreateSubKey(RunKey);
         for (int i = 0; i < RunValues.Length; i++)
             if (_run[i] != null) k.SetValue(RunValues[i], _run[i]!);
@@ -43,7 +42,7 @@ public class SettingsWindowTests : IDisposable
             Assert.Equal([b], nav.Where(n => n.Selected));
         }
 
-        Clicker.Tap(nav[2]);
+        Clicker.Tap(nav.Single(b => b.Text == "Scene"));
         var scene = Page();
         Beside<ComboBox>(scene, "Time of day").SelectedIndex = (int)TimeMode.AlwaysNight;
         Beside<Slider>(scene, "Fish population").Value = 2.5f;
