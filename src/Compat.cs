@@ -8,10 +8,18 @@ namespace Reef;
 /// </summary>
 internal static class Compat
 {
+    private static readonly int s_pid = GetPid();
+
+    private static int GetPid()
+    {
+        using var p = Process.GetCurrentProcess();
+        return p.Id;
+    }
+
     extension(Environment)
     {
         public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
-        public static int ProcessId => Process.GetCurrentProcess().Id;
+        public static int ProcessId => s_pid;
         public static string? ProcessPath => typeof(Compat).Assembly.Location;
     }
 

@@ -70,7 +70,7 @@ public static class Online
         {
             ["version"] = Version, ["kind"] = kind, ["install"] = File.ReadAllText(idFile).Trim(),
             ["windows"] = Environment.OSVersion.VersionString, ["gpu"] = adapter,
-            ["screens"] = Screen.AllScreens.Select(m => $"{m.Bounds.Width}x{m.Bounds.Height}").ToArray(),
+            ["screens"] = Monitors.Enumerate(false).Select(m => $"{m.Bounds.Width}x{m.Bounds.Height}").ToArray(),
             ["settings"] = settings,
         });
     }

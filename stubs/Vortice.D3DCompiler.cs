@@ -7,11 +7,11 @@ using SharpGen.Runtime;
 
 namespace Vortice.D3DCompiler;
 
-public enum ShaderFlags { None = 0, OptimizationLevel3 = 1 << 15 }
+public enum ShaderFlags { OptimizationLevel3 = 1 << 15 }
 
 public static class Compiler
 {
-    public static ReadOnlyMemory<byte> Compile(string shaderSource, string entryPoint, string sourceName, string profile, ShaderFlags shaderFlags = ShaderFlags.None)
+    public static ReadOnlyMemory<byte> Compile(string shaderSource, string entryPoint, string sourceName, string profile, ShaderFlags shaderFlags)
     {
         if (!Regex.IsMatch(shaderSource, @"\b" + Regex.Escape(entryPoint) + @"\s*\("))
             throw new SharpGenException(Result.Fail, $"{sourceName}: error X3501: '{entryPoint}': entrypoint not found", null);

@@ -1,6 +1,5 @@
 // Stand-in for Vortice.DXGI (DXGI 1.6): one hardware adapter whose outputs are the desktop's
 // monitors, and a swap chain that owns its back buffer and paces Present at 60 Hz.
-using System.Diagnostics;
 using SharpGen.Runtime;
 using Vortice.Direct3D11;
 
@@ -12,8 +11,8 @@ public enum Format
     R32_Typeless, D32_Float, R32_Float, R32_UInt, R16_Float, R16_UNorm, B8G8R8A8_UNorm, B8G8R8A8_UNorm_SRgb,
 }
 
-[Flags] public enum AdapterFlags { None = 0, Software = 2 }
-public enum GpuPreference { Unspecified, MinimumPower, HighPerformance }
+[Flags] public enum AdapterFlags { Software = 2 }
+public enum GpuPreference { HighPerformance = 2 }
 public enum Usage { RenderTargetOutput = 0x20 }
 public enum Scaling { Stretch }
 public enum SwapEffect { FlipDiscard = 4 }
@@ -49,7 +48,7 @@ public sealed class IDXGIOutput : IDXGIObject
 
 public sealed class IDXGIAdapter1 : IDXGIObject
 {
-    public AdapterDescription1 Description1 { get; } = new("Stand-in Direct3D 11 Adapter", 4UL << 30, AdapterFlags.None);
+    public AdapterDescription1 Description1 { get; } = new("Stand-in Direct3D 11 Adapter", 4UL << 30, 0);
 
     public Result EnumOutputs(uint index, out IDXGIOutput output)
     {
@@ -71,7 +70,7 @@ public class IDXGIFactory1 : IDXGIObject
 public class IDXGIFactory2 : IDXGIFactory1
 {
     public IDXGISwapChain1 CreateSwapChainForHwnd(ID3D11Device device, nint hwnd, SwapChainDescription1 desc,
-        SwapChainFullscreenDescription? fullscreenDesc = null, IDXGIOutput? restrictToOutput = null) => new(desc);
+        SwapChainFullscreenDescription fullscreenDesc) => new(desc);
 
     public Result MakeWindowAssociation(nint hwnd, WindowAssociationFlags flags) => Result.Ok;
 }
@@ -88,16 +87,15 @@ public sealed class IDXGIFactory6 : IDXGIFactory2
 
 public sealed class IDXGISwapChain1 : IDXGIObject
 {
-    static readonly Stopwatch Clock = Stopwatch.StartNew();
     ID3D11Texture2D _back = null!;
 
     internal IDXGISwapChain1(SwapChainDescription1 desc) => Resize(desc);
 
-    public SwapChainDescription1 Description1 { get; private set; }
+    SwapChainDescription1 _desc;
 
     void Resize(SwapChainDescription1 d)
     {
-        Description1 = d;
+        _desc = d;
         _back = new ID3D11Texture2D(new Texture2DDescription(d.Format, d.Width, d.Height, 1, 1, BindFlags.RenderTarget,
             ResourceUsage.Default, CpuAccessFlags.None, 1, 0, ResourceOptionFlags.None));
     }
@@ -106,15 +104,14 @@ public sealed class IDXGISwapChain1 : IDXGIObject
 
     public Result ResizeBuffers(uint bufferCount, uint width, uint height, Format newFormat, SwapChainFlags swapChainFlags)
     {
-        Resize(Description1 with { BufferCount = bufferCount, Width = width, Height = height, Format = newFormat });
+        Resize(_desc with { BufferCount = bufferCount, Width = width, Height = height, Format = newFormat });
         return Result.Ok;
     }
 
     /// <summary>Waits for the syncInterval-th 60 Hz refresh from now; 0 returns at once.</summary>
     public Result Present(uint syncInterval, PresentFlags flags)
     {
-        double period = 1000.0 / 60, now = Clock.Elapsed.TotalMilliseconds;
-        if (syncInterval > 0) Thread.Sleep((int)Math.Ceiling((Math.Floor(now / period) + syncInterval) * period - now));
+        for (uint i = 0; i < syncInterval; i++) Reef.Engine.Win32.DwmFlush();
         return Result.Ok;
     }
 }

@@ -15,18 +15,18 @@ namespace Vortice.Direct3D11;
 public enum ResourceUsage { Default, Immutable, Dynamic, Staging }
 [Flags] public enum CpuAccessFlags { None = 0, Write = 0x10000, Read = 0x20000 }
 [Flags] public enum ResourceOptionFlags { None = 0, GenerateMips = 1, BufferStructured = 0x40 }
-[Flags] public enum DeviceCreationFlags { None = 0, BgraSupport = 0x20 }
+[Flags] public enum DeviceCreationFlags { BgraSupport = 0x20 }
 public enum MapMode { Read = 1, WriteDiscard = 4 }
 public enum MapFlags { None }
 public enum QueryType { TimestampDisjoint = 1, Timestamp = 2 }
 public enum AsyncGetDataFlags { None, DoNotFlush }
-[Flags] public enum DepthStencilClearFlags { Depth = 1, Stencil = 2 }
+[Flags] public enum DepthStencilClearFlags { Depth = 1 }
 public enum DepthStencilViewDimension { Texture2D = 3, Texture2DMultisampled = 5 }
 public enum DepthStencilViewFlags { None }
 public enum Blend { Zero = 1, One, SourceAlpha = 5, InverseSourceAlpha }
 public enum Filter { MinMagMipPoint = 0, MinMagMipLinear = 0x15, Anisotropic = 0x55, ComparisonMinMagMipLinear = 0x95 }
-public enum TextureAddressMode { Wrap = 1, Clamp = 3, Border = 4 }
-public enum ComparisonFunction { Never = 1, Less, LessEqual = 4, Always = 8 }
+public enum TextureAddressMode { Wrap = 1, Clamp = 3 }
+public enum ComparisonFunction { Never = 1, LessEqual = 4, Always = 8 }
 public enum CullMode { None = 1, Back = 3 }
 public enum FillMode { Solid = 3 }
 public enum DepthWriteMask { Zero, All }
@@ -63,9 +63,9 @@ public record struct RasterizerDescription(CullMode CullMode, FillMode FillMode)
     public float SlopeScaledDepthBias { get; set; }
 }
 public record struct DepthStencilDescription(bool DepthEnable, DepthWriteMask DepthWriteMask, ComparisonFunction DepthFunc);
-public record struct MappedSubresource(nint DataPointer, uint RowPitch, uint DepthPitch);
+public record struct MappedSubresource(nint DataPointer, uint RowPitch);
 public record struct QueryDataTimestampDisjoint(ulong Frequency, bool Disjoint);
-public record struct Box(int Left, int Top, int Front, int Right, int Bottom, int Back);
+public record struct Box;
 
 public class ID3D11DeviceChild : IDisposable
 {
@@ -159,7 +159,7 @@ public sealed class ID3D11Device : ID3D11DeviceChild
         uint sizeInBytes = 0, uint structureByteStride = 0) where T : unmanaged
     {
         var bytes = MemoryMarshal.AsBytes(data.AsSpan());
-        var buffer = CreateBuffer(sizeInBytes != 0 ? sizeInBytes : (uint)bytes.Length, bindFlags, usage, cpuAccessFlags, miscFlags, structureByteStride);
+        var buffer = CreateBuffer((uint)bytes.Length, bindFlags, usage, cpuAccessFlags, miscFlags, structureByteStride);
         bytes.CopyTo(buffer.Data);
         return buffer;
     }
@@ -191,7 +191,7 @@ public sealed class ID3D11DeviceContext : ID3D11DeviceChild
 {
     public void IASetInputLayout(ID3D11InputLayout? inputLayout) { }
     public void IASetPrimitiveTopology(PrimitiveTopology topology) { }
-    public void IASetVertexBuffer(uint slot, ID3D11Buffer buffer, uint stride, uint offset = 0) { }
+    public void IASetVertexBuffer(uint slot, ID3D11Buffer buffer, uint stride) { }
     public void IASetIndexBuffer(ID3D11Buffer buffer, Format format, uint offset) { }
     public void VSSetShader(ID3D11VertexShader? shader) { }
     public void PSSetShader(ID3D11PixelShader? shader) { }
@@ -233,7 +233,7 @@ public sealed class ID3D11DeviceContext : ID3D11DeviceChild
     public MappedSubresource Map(ID3D11Resource resource, uint subresource, MapMode mode, MapFlags flags = MapFlags.None)
     {
         resource.Pin = GCHandle.Alloc(resource.Data, GCHandleType.Pinned);
-        return new(resource.Pin.AddrOfPinnedObject(), resource.RowPitch, resource.RowPitch * resource.Rows);
+        return new(resource.Pin.AddrOfPinnedObject(), resource.RowPitch);
     }
 
     public MappedSubresource Map(ID3D11Resource resource, MapMode mode, MapFlags flags = MapFlags.None) => Map(resource, 0, mode, flags);

@@ -20,7 +20,6 @@ public static partial class Win32
         public RECT Rect;   // relative to the parent
         public nint Parent;
         public int Thread;
-        public List<RECT> Region = [];
     }
 
     private static readonly object s_gate = new();
@@ -297,9 +296,7 @@ public static partial class Win32
     {
         lock (s_gate)
         {
-            if (!s_windows.TryGetValue(h, out var w) || !s_regions.TryGetValue(rgn, out var r)) return 0;
-            w.Region = r;
-            s_regions.Remove(rgn);
+            if (!s_windows.ContainsKey(h) || !s_regions.Remove(rgn)) return 0;
             return 1;
         }
     }

@@ -12,8 +12,14 @@ public sealed class PreviewHost : IDisposable
     private readonly Control _panel;
     private Host? _host;
     private Thread? _thread;
+    private readonly System.Windows.Forms.Timer _restart = new() { Interval = 250 };
+    private ReefSettings? _pending;
 
-    public PreviewHost(Control panel) => _panel = panel;
+    public PreviewHost(Control panel)
+    {
+        _panel = panel;
+        _restart.Tick += (_, _) => { Stop(); Start(_pending!); };
+    }
 
     public void Start(ReefSettings s)
     {
@@ -35,17 +41,24 @@ public sealed class PreviewHost : IDisposable
 
     public void Stop()
     {
+        _restart.Stop();
         _host?.Stop();
         _thread?.Join();
         _host = null;
         _thread = null;
     }
 
+    /// <summary>A burst of changes (a slider being dragged) restarts the preview once, when it settles.</summary>
     public void Restart(ReefSettings s)
     {
-        Stop();
-        Start(s);
+        _pending = s;
+        _restart.Stop();
+        _restart.Start();
     }
 
-    public void Dispose() => Stop();
+    public void Dispose()
+    {
+        Stop();
+        _restart.Dispose();
+    }
 }

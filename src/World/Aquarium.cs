@@ -55,7 +55,7 @@ public sealed class Aquarium
     {
         Rig.Build(monitors, w, h, renderScale);
         // the text starts over, so no fish is left holding a letter
-        foreach (var f in School.Fish) f.TextTarget = null;
+        Text.ReleaseFish(School);
         Text.Init(Settings, Rig, Reef, w, h);
     }
 

@@ -560,7 +560,7 @@ public sealed class TextFx
         return result;
     }
 
-    private void ReleaseFish(School school)
+    public void ReleaseFish(School school)
     {
         foreach (var i in _formingFish)
             if (i < school.Fish.Count)

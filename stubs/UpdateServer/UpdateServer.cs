@@ -2,7 +2,6 @@
 // on 127.0.0.1 answering Online from the files in one folder: note.txt, latest.txt, notes.txt
 // and update.zip; every request (and a check-in's body) is appended to checkins.log there.
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -17,11 +16,10 @@ public sealed class UpdateServer : IDisposable
     /// <summary>The base address to give REEF_UPDATE_URL.</summary>
     public readonly string Url;
 
-    /// <summary>Serves the folder on the port; port 0 takes a free one.</summary>
-    public UpdateServer(string folder, int port = 0)
+    /// <summary>Serves the folder on the port.</summary>
+    public UpdateServer(string folder, int port)
     {
         _folder = folder;
-        if (port == 0) { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
         Url = $"http://127.0.0.1:{port}/";
         _http.Prefixes.Add(Url);
         _http.Start();

@@ -42,10 +42,10 @@ public class DesktopTests
             Assert.True((bool)Running.GetValue(host)!, $"closed by a key {started.Elapsed.TotalSeconds:F2} s after start");
 
             while (started.Elapsed.TotalSeconds < 1.2) Thread.Sleep(20);
-            long log0 = LogLength();
+            long log0 = TestSetup.LogLength();
             Key(hwnd, Keys.F);
             Assert.True((bool)Running.GetValue(host)!);
-            Assert.Contains("fed the fish (key)", LogSince(log0));
+            Assert.Contains("fed the fish (key)", TestSetup.LogSince(log0));
             Key(hwnd, Keys.Space);
             Assert.True(run.Join(30000));
         }
@@ -81,7 +81,7 @@ public class DesktopTests
         var panel = new Panel { Width = 320, Height = 200 };
         form.Controls.Add(panel);
         form.Show();
-        long log0 = LogLength();
+        long log0 = TestSetup.LogLength();
         var host = new Host(Options.Parse(["/p", panel.Handle.ToString()]));
         var run = Start(host);
         try
@@ -98,7 +98,7 @@ public class DesktopTests
     {
         var s = Light();
         s.Save();
-        long log0 = LogLength();
+        long log0 = TestSetup.LogLength();
         var host = new Host(new Options { Mode = Mode.Wallpaper, SettingsObj = s });
         host.RequestRebuild();   // served by the loop's first frame, after the file's time is noted
         var run = Start(host);
@@ -130,7 +130,7 @@ public class DesktopTests
     public void TrayItemsActAndTheTraysOwnSaveIsNotReplayed()
     {
         Light().Save();
-        long log0 = LogLength();
+        long log0 = TestSetup.LogLength();
         Environment.SetEnvironmentVariable("REEF_TRAYTEST", "Time of day/Night;Turn off");   // one click every 3 s
         var host = new Host(Options.Parse(["/wallpaper"]));
         var run = Start(host);
@@ -138,7 +138,7 @@ public class DesktopTests
         {
             Assert.True(run.Join(30000));
             Assert.Equal(TimeMode.AlwaysNight, ReefSettings.Load().Time);
-            Assert.DoesNotContain("settings applied live", LogSince(log0));
+            Assert.DoesNotContain("settings applied live", TestSetup.LogSince(log0));
         }
         finally { Environment.SetEnvironmentVariable("REEF_TRAYTEST", null); host.Stop(); run.Join(30000); }
     }
@@ -163,21 +163,12 @@ public class DesktopTests
 
     private static void Key(nint hwnd, Keys key) => Win32.SendMessageTimeoutW(hwnd, Win32.WM_KEYDOWN, (nint)key, 1, 0, 1000, out _);
 
-    private static long LogLength() => File.Exists(Log.PathName) ? new FileInfo(Log.PathName).Length : 0;
-
-    private static string LogSince(long offset)
-    {
-        using var f = new FileStream(Log.PathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        f.Position = offset;
-        return new StreamReader(f).ReadToEnd();
-    }
-
     private static void WaitFor(long offset, string line, int count)
     {
         var sw = Stopwatch.StartNew();
-        while (LogSince(offset).Split('\n').Count(l => l.Contains(line)) < count)
+        while (TestSetup.LogSince(offset).Split('\n').Count(l => l.Contains(line)) < count)
         {
-            Assert.True(sw.Elapsed.TotalSeconds < 30, $"no '{line}' (x{count}) in the log:\n" + LogSince(offset));
+            Assert.True(sw.Elapsed.TotalSeconds < 30, $"no '{line}' (x{count}) in the log:\n" + TestSetup.LogSince(offset));
             Thread.Sleep(50);
         }
     }

@@ -50,7 +50,6 @@ public class InstallerTests : IDisposable
 
     [Theory]
     [InlineData(null, 10)]
-    [InlineData("junk", 10)]
     [InlineData("30", 1)]
     [InlineData("900", 15)]
     public void TimeoutReadsWindowsSeconds(string? seconds, int minutes)

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using Reef.Engine;
 using Reef.Stubs;
 
 namespace Reef.Tests;
@@ -55,7 +54,7 @@ public class OnlineTests : IDisposable
     private sealed class LastProgress : IProgress<double> { public double Value; public void Report(double v) => Value = v; }
 
     [Fact]
-    public void TheCheckOffersTheUpdateAndItsArchiveUnpacksOverTheInstall()
+    public async Task TheCheckOffersTheUpdateAndItsArchiveUnpacksOverTheInstall()
     {
         Site("99.1.0", ("UltraAquarium.exe", "new program"), ("Shaders/", ""), ("Assets/Species/new.png", "png"));
         Check(new ReefSettings());
@@ -65,7 +64,7 @@ public class OnlineTests : IDisposable
         Assert.DoesNotContain("checkin", Requests); // ShareUsage is off by default
 
         var progress = new LastProgress();
-        string zip = Online.DownloadUpdate(progress).GetAwaiter().GetResult();
+        string zip = await Online.DownloadUpdate(progress);
         Assert.Equal(1.0, progress.Value);
         string install = Path.Combine(TestSetup.Home, "install-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(install);
@@ -104,12 +103,12 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void ADamagedDownloadIsRefused()
+    public async Task ADamagedDownloadIsRefused()
     {
         Site("99.1.0", ("UltraAquarium.exe", "new program"));
         Check(new ReefSettings());
         File.WriteAllText(Path.Combine(_site, "update.zip"), "not the archive the check named");
-        Assert.Throws<InvalidDataException>(() => Online.DownloadUpdate(new LastProgress()).GetAwaiter().GetResult());
+        await Assert.ThrowsAsync<InvalidDataException>(() => Online.DownloadUpdate(new LastProgress()));
     }
 
     [Fact]
@@ -118,16 +117,9 @@ public class OnlineTests : IDisposable
         Site("99.1.0");
         Check(new ReefSettings());
         _server.Dispose();
-        // Read with the log left writable, so the line waited for can still be written.
-        string LogText()
-        {
-            if (!File.Exists(Log.PathName)) return "";
-            using var f = new FileStream(Log.PathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return new StreamReader(f).ReadToEnd();
-        }
-        int before = LogText().Length;
+        long before = TestSetup.LogLength();
         Online.CheckIn("settings", new ReefSettings(), null, true);
-        Assert.True(SpinWait.SpinUntil(() => LogText().Substring(before).Contains("online:"), 15000), "no log line");
+        Assert.True(SpinWait.SpinUntil(() => TestSetup.LogSince(before).Contains("online:"), 15000), "no log line");
         Assert.Equal(("Hello from the maker", "99.1.0"), (Online.Current.Note, Online.Current.LatestVersion));
     }
 }

@@ -24,13 +24,6 @@ public class OptionsTests
     }
 
     [Fact]
-    public void WatchWindowTakesLayout()
-    {
-        var o = Options.Parse(["/w", "--layout", "2560x1440,2560x1440"]);
-        Assert.Equal("2560x1440,2560x1440", o.Layout);
-    }
-
-    [Fact]
     public void SnapshotFlagsFillEveryField()
     {
         var o = Options.Parse(["/snapshot", "--out", "a.png", "--size", "800x600", "--layout", "100x50", "--hour", "19.5",

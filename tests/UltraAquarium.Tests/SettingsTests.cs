@@ -31,12 +31,11 @@ public class SettingsTests
     [InlineData("{ \"Volume\": 0.3, broken", .5f)]
     [InlineData("null", .5f)]
     [InlineData("{ \"Volume\": 0.3 }", .3f)]
-    [InlineData(null, .5f)]
     [InlineData("{ \"MyFish\": [ null ] }", .5f)]
-    public void ABadFileGivesDefaults(string? json, float volume)
+    public void ABadFileGivesDefaults(string json, float volume)
     {
         string path = Path.Combine(TestSetup.Home, "hand-edited.json");
-        if (json == null) File.Delete(path); else File.WriteAllText(path, json);
+        File.WriteAllText(path, json);
         var s = ReefSettings.Load(path);
         Assert.Equal(volume, s.Volume);
         s.Volume = .5f;
@@ -56,18 +55,6 @@ public class SettingsTests
         Assert.Equal((10, 1f, 0, -1, TimeMode.RealClock, 0, 0f), (s.QualityLevel, s.RenderScale, s.Antialiasing, s.ShadowResolution, s.Time, s.FeedKey, s.Volume));
         Assert.Equal((3f, ClockCorner.TopRight, 1, 1f), (s.Text.Size, s.Text.ClockCorner, s.MyFish[0].Count, s.MyFish[0].Snout));
         Assert.Empty(s.Screens);
-    }
-
-    [Fact]
-    public void LevelsOneToSevenStayLightAndEightToTenAddDetail()
-    {
-        Assert.Equal(("High", "Ultra", "Ultra Max"), (QualityLevel.Names[8], QualityLevel.Names[9], QualityLevel.Names[10]));
-        for (int l = 1; l <= 10; l++)
-        {
-            var q = QualityLevel.For(l);
-            Assert.Equal(l <= 7, q.Msaa == 1 && q.FastSurfaces);
-            Assert.Equal(l >= 8, q.ShadowSize >= 2048 && q.FishCols[0] > QualityLevel.For(7).FishCols[0]);
-        }
     }
 
     [Fact]

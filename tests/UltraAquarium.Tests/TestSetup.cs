@@ -29,5 +29,15 @@ namespace Reef.Tests
             l.Stop();
             Environment.SetEnvironmentVariable("REEF_UPDATE_URL", $"http://127.0.0.1:{ServerPort}/");
         }
+
+        public static long LogLength() => File.Exists(Engine.Log.PathName) ? new FileInfo(Engine.Log.PathName).Length : 0;
+
+        /// <summary>What the log got after the offset; read with the log left writable, so its writers go on.</summary>
+        public static string LogSince(long offset)
+        {
+            if (!File.Exists(Engine.Log.PathName)) return "";
+            using var f = new FileStream(Engine.Log.PathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) { Position = offset };
+            return new StreamReader(f).ReadToEnd();
+        }
     }
 }
