@@ -461,15 +461,16 @@ public sealed class Host : IDisposable
         // fish already spread out.
         _aq.Warmup(_o.Mode == Mode.Preview ? 2f : 4f); // start from a settled scene
 
+        // Events only reach the sound through this handler, subscribed even with the sound off
+        // so it can be turned on live. Rebuild subscribes again because a new Aquarium brings a
+        // new Events object.
+        _aq.Events.Started += id => _sound?.OnEvent(id);
         if (_s.Sound && (_o.Mode != Mode.Full || _s.SoundInScreensaver) && _o.Mode != Mode.Preview)
         {
             try
             {
                 _sound = new Ambience(_s.Volume);
                 _sound.Start();
-                // Events only reach the sound through this handler. Rebuild subscribes again
-                // because a new Aquarium brings a new Events object.
-                _aq.Events.Started += id => _sound?.OnEvent(id);
             }
             catch (Exception e) { Log.Write("sound: " + e.Message); }
         }

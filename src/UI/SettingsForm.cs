@@ -455,14 +455,15 @@ public sealed class SettingsForm : Form
         go.Click += async (_, _) =>
         {
             // The _updating guard stops double clicks. It also stops OnlineChanged from rebuilding
-            // the page mid-download, which would dispose the status label.
+            // the page mid-download, which would dispose the status label, and a progress report
+            // that arrives after a failure from hiding the error.
             if (_updating) return;
             _updating = true; go.Enabled = false; status.ForeColor = Theme.Sub;
             try
             {
                 // Settings are saved before the update, so the restarted build finds them.
                 Commit();
-                string zip = await Online.DownloadUpdate(new Progress<double>(v => status.Text = $"Downloading… {v * 100:0}%"));
+                string zip = await Online.DownloadUpdate(new Progress<double>(v => { if (_updating) status.Text = $"Downloading… {v * 100:0}%"; }));
                 status.Text = "Installing and restarting…";
                 bool wasRunning = Wallpaper.IsRunning();
                 // The running wallpaper is stopped before its files are replaced. wasRunning is
@@ -1461,7 +1462,7 @@ public sealed class SettingsForm : Form
         // The simulated wall is opened in a new process, so settings are saved first for it to
         // read.
         page.Row(null, open).Click += (_, _) => { Commit(); RunSelf("/w --layout " + layouts[sim.SelectedIndex].Item2); };
-        page.Note("Choose screens and start the wallpaper on Home. Quality, frame rate and graphics-card controls are on Performance.");
+        page.Note("Choose screens and start the wallpaper on Home. Quality, frame rate and graphics-card controls are on Graphics.");
 
         return page;
     }

@@ -152,7 +152,7 @@ public sealed class TextFx
 
         var color = Hex(t.Color);
         var msg = Current;
-        bool enabled = t.Floating || t.FishSchool || t.Bubbles;
+        bool enabled = t.Floating || t.FishSchool || t.Bubbles || t.Glass || t.Marquee || t.Sand;
 
         if (msg.Length > 0 && enabled)
         {
@@ -235,8 +235,8 @@ public sealed class TextFx
                 // Each monitor gets its own word, centred on it.
                 foreach (var v in TargetViews(t.Placement))
                 {
-                    // Center uses the whole canvas, so one word is centred across all monitors.
-                    var r = t.Placement == TextPlacement.Center ? CanvasRect() : v.OutputPixels;
+                    // SpanAll uses the whole canvas, so one word is centred across all monitors.
+                    var r = t.Placement == TextPlacement.SpanAll ? CanvasRect() : v.OutputPixels;
                     float h = r.Height * 0.12f * t.Size;
                     float w = h * aspect;
                     Overlays.Add(new OverlayItem
@@ -331,7 +331,7 @@ public sealed class TextFx
             float clk = (float)img.W / img.H;
             foreach (var v in TargetViews(t.ClockPlacement))
             {
-                var r = t.ClockPlacement == TextPlacement.Center ? CanvasRect() : v.OutputPixels;
+                var r = t.ClockPlacement == TextPlacement.SpanAll ? CanvasRect() : v.OutputPixels;
                 // Example: 1080 px tall with date and clock at size 1 gives 183.6 px; Minimal
                 // scales that by 0.7.
                 float tickH = r.Height * (t.Date && t.Clock ? 0.17f : t.Clock ? 0.13f : 0.07f)

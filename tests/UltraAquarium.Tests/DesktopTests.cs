@@ -127,6 +127,32 @@ public class DesktopTests
     }
 
     [Fact]
+    public void SoundTurnedOnLiveHearsTheNextVisitor()
+    {
+        var s = Light();
+        s.Save();
+        long log0 = TestSetup.LogLength();
+        var host = new Host(new Options { Mode = Mode.Wallpaper, SettingsObj = s });
+        var run = Start(host);
+        try
+        {
+            var stamp = typeof(Host).GetField("_settingsStamp", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            Assert.True(SpinWait.SpinUntil(() => (DateTime)stamp.GetValue(host)! != default, 30000));   // the file's time is noted
+            var change = s.Clone();
+            change.Sound = true;
+            change.Save();
+            WaitFor(log0, "settings applied live", 1);
+            // the scene's visitor event, as Events.Trigger raises it
+            var events = ((World.Aquarium)Scene.GetValue(host)!).Events;
+            ((Action<string>?)typeof(World.Events).GetField("Started", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(events))?.Invoke("whale");
+            var sound = typeof(Host).GetField("_sound", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
+            var calls = (System.Collections.IList)sound.GetType().GetField("_calls", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(sound)!;
+            Assert.NotEmpty(calls);
+        }
+        finally { host.Stop(); run.Join(30000); }
+    }
+
+    [Fact]
     public void TrayItemsActAndTheTraysOwnSaveIsNotReplayed()
     {
         Light().Save();

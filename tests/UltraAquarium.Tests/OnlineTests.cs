@@ -6,7 +6,7 @@ namespace Reef.Tests;
 /// <summary>Online against the stand-in site on the port REEF_UPDATE_URL names (TestSetup).</summary>
 public class OnlineTests : IDisposable
 {
-    private readonly string _site = Path.Combine(TestSetup.Home, "site-" + Guid.NewGuid().ToString("N"));
+    internal readonly string _site = Path.Combine(TestSetup.Home, "site-" + Guid.NewGuid().ToString("N"));
     private readonly UpdateServer _server;
     private static readonly string Downloaded = Path.Combine(Path.GetTempPath(), "UltraAquarium-update.zip");
 
@@ -25,7 +25,7 @@ public class OnlineTests : IDisposable
         File.Delete(Downloaded);
     }
 
-    private void Site(string latest, params (string Name, string Text)[] zip)
+    internal void Site(string latest, params (string Name, string Text)[] zip)
     {
         File.WriteAllText(Path.Combine(_site, "note.txt"), "Hello from the maker");
         File.WriteAllText(Path.Combine(_site, "latest.txt"), latest);
@@ -35,7 +35,7 @@ public class OnlineTests : IDisposable
             using (var w = new StreamWriter(a.CreateEntry(name).Open())) w.Write(text);
     }
 
-    private void Check(ReefSettings s, string kind = "settings")
+    internal void Check(ReefSettings s, string kind = "settings")
     {
         string file = Path.Combine(_site, "latest.txt"), latest = File.Exists(file) ? File.ReadAllText(file) : "";
         using var got = new ManualResetEventSlim();

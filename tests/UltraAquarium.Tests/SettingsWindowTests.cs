@@ -74,6 +74,22 @@ public class SettingsWindowTests : IDisposable
         Assert.Equal(["Nemo", "My Fish 3"], ReefSettings.Load().MyFish.Select(f => f.Name));
     }
 
+    [Fact]
+    public void ADamagedUpdateSaysSoOnHome()
+    {
+        using var site = new OnlineTests();   // the stand-in update site; disposing it leaves Online with no answer
+        site.Site("99.1.0", ("UltraAquarium.exe", "new program"));
+        site.Check(new ReefSettings());
+        File.WriteAllText(Path.Combine(site._site, "update.zip"), "not the archive the check named");
+        long log0 = TestSetup.LogLength();
+        Application.DoEvents();   // Home is rebuilt for the answer
+        Clicker.Tap(Button("Update now"));
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (!TestSetup.LogSince(log0).Contains("update failed") && sw.Elapsed.TotalSeconds < 15) { Application.DoEvents(); Thread.Sleep(10); }
+        for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.Contains(All(_form).OfType<Label>(), l => l.Text == "The update didn't work: the downloaded update is damaged");
+    }
+
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(k => All(k).Prepend(k));
 
     private Page Page() => All(_form).OfType<Page>().Single();

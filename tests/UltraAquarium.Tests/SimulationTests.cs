@@ -135,6 +135,35 @@ public class SimulationTests
         Assert.Equal(expected == null ? Array.Empty<string>() : new[] { expected }, seen);
     }
 
+    [Fact]
+    public void GlassTextAndClockSpanAllScreensByDefaultAndCentreScreenIsTheMiddleOne()
+    {
+        var s = Only("clownfish");
+        s.Text.Message = "Reef"; s.Text.Glass = true; s.Text.Clock = true;
+        s.Text.ClockPlacement = TextPlacement.SpanAll; s.Text.ClockCorner = ClockCorner.TopCenter;
+        var aq = Tank(s, "1920x1080,1920x1080");
+        (float, float) Centres()
+        {
+            aq.Update(1f / 30);
+            float X(string key) { var r = aq.Text.Overlays.Single(o => o.Key.StartsWith(key)).Rect; return MathF.Round(r.X + r.Width / 2); }
+            return (X("txt|"), X("clock|"));
+        }
+        Assert.Equal((1920f, 1920f), Centres());
+        s.Text.Placement = s.Text.ClockPlacement = TextPlacement.Center;
+        Assert.Equal((2880f, 2880f), Centres());
+    }
+
+    [Fact]
+    public void LinesTakeTurnsWithOnlyGlassTextOn()
+    {
+        var s = Only("clownfish");
+        s.Text.Message = "first\nsecond"; s.Text.Floating = false; s.Text.Glass = true; s.Text.CycleMinutes = .25f;
+        var aq = Tank(s);
+        // the first show starts 6 s in and lasts 22 s
+        aq.Warmup(30f);
+        Assert.Contains(aq.Text.Overlays, o => o.Key.StartsWith("txt|second|"));
+    }
+
     [Theory]
     [InlineData(TimeMode.AlwaysNight, 3f, 1f)]
     [InlineData(TimeMode.AlwaysDay, 12f, 0f)]
