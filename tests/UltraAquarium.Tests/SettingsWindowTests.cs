@@ -83,11 +83,18 @@ public class SettingsWindowTests : IDisposable
         File.WriteAllText(Path.Combine(site._site, "update.zip"), "not the archive the check named");
         long log0 = TestSetup.LogLength();
         Application.DoEvents();   // Home is rebuilt for the answer
-        Clicker.Tap(Button("Update now"));
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        while (!TestSetup.LogSince(log0).Contains("update failed") && sw.Elapsed.TotalSeconds < 15) { Application.DoEvents(); Thread.Sleep(10); }
-        for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
-        Assert.Contains(All(_form).OfType<Label>(), l => l.Text == "The update didn't work: the downloaded update is damaged");
+        var context = SynchronizationContext.Current;
+        WindowsFormsSynchronizationContext.AutoInstall = false;   // new controls would put Mono's back
+        SynchronizationContext.SetSynchronizationContext(new WindowContext(_form));
+        try
+        {
+            Clicker.Tap(Button("Update now"));
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (!TestSetup.LogSince(log0).Contains("update failed") && sw.Elapsed.TotalSeconds < 15) { Application.DoEvents(); Thread.Sleep(10); }
+            for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.Contains(All(_form).OfType<Label>(), l => l.Text == "The update didn't work: the downloaded update is damaged");
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(context); WindowsFormsSynchronizationContext.AutoInstall = true; }
     }
 
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(k => All(k).Prepend(k));
@@ -101,6 +108,15 @@ public class SettingsWindowTests : IDisposable
     {
         var l = page.Controls.OfType<Label>().Single(x => x.Text == label);
         return (T)page.Controls[page.Controls.IndexOf(l) + 1];
+    }
+
+    /// <summary>
+    /// The window thread's context, as Application.Run gives it: what is posted runs when the window pumps.
+    /// Mono's own posts to the thread that first made one, which in this process may be another test's.
+    /// </summary>
+    private sealed class WindowContext(Control window) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => window.BeginInvoke(d, state);
     }
 
     /// <summary>A click as the mouse gives it, for the owner-drawn controls that have no PerformClick.</summary>
