@@ -335,7 +335,7 @@ public static class FishDesigner
                 for (float x = bodyX0 - spacing; x < bodyX1 + spacing; x += spacing)
                 {
                     // Every other row shifts by half a spacing to give the staggered scale layout.
-                    float off = ((int)((y - cy) / (spacing * .7f)) & 1) * spacing * .5f;
+                    float off = ((int)MathF.Floor((y - cy) / (spacing * .7f)) & 1) * spacing * .5f;
                     p.Color = (f.Special is 1 or 2) ? new SKColor(0, 0, 0, 10) : new SKColor(0, 0, 0, 22);
                     s.DrawArc(new SKRect(x + off - spacing * .6f, y - spacing * .6f, x + off + spacing * .6f, y + spacing * .6f), 100, 160, false, p);
                     p.Color = (f.Special is 1 or 2) ? new SKColor(255, 255, 255, 6) : new SKColor(255, 255, 255, 14);

@@ -154,11 +154,11 @@ public static class Procedural
             for(int k=md.I.Count-(ip.Count-1)*12*6;k<md.I.Count;k+=3) (md.I[k+1],md.I[k+2])=(md.I[k+2],md.I[k+1]);
             // The outer tube has no cap, so its last 12 vertices are its mouth ring, just before
             // innerStart. This strip joins that ring to the inner tube's last ring to close the
-            // lip.
+            // lip, facing out of the mouth like the walls face out of the tube.
             int sides=12; uint outerRim=innerStart-(uint)sides, innerRim=(uint)(md.V.Count-sides);
             for(int s=0;s<sides;s++){
                 uint a=outerRim+(uint)s, b=outerRim+(uint)((s+1)%sides), c=innerRim+(uint)s, d=innerRim+(uint)((s+1)%sides);
-                md.Tri(a,b,c); md.Tri(b,d,c);}
+                md.Tri(a,c,b); md.Tri(b,c,d);}
         }
         return md;
     }

@@ -1284,7 +1284,8 @@ public sealed class SettingsForm : Form
         T(page, "Show each line separately, one after another", t.RotateLines, v => t.RotateLines = v);
         var font = page.Row<ComboBox>("Font", new ComboBox());
         // Family picker: the common faces floated to the top in display order, then every installed font.
-        var fonts = new System.Drawing.Text.InstalledFontCollection().Families.Select(f => f.Name).ToList();
+        using var installed = new System.Drawing.Text.InstalledFontCollection();
+        var fonts = installed.Families.Select(f => f.Name).ToList();
         var pinned = new[] { "Segoe UI Semibold", "Segoe UI Light", "Georgia", "Bahnschrift", "Segoe Script", "Impact", "Trebuchet MS", "Consolas" };
         // The pinned names are inserted at the front in reverse order, so they end up in the
         // listed order. Names that aren't installed are still listed.
@@ -1331,7 +1332,7 @@ public sealed class SettingsForm : Form
         var clockFont = page.Row<ComboBox>("Clock font", new ComboBox());
         FontPreview(clockFont);
         // The calmer digit faces first, then everything installed.
-        var allFonts = new System.Drawing.Text.InstalledFontCollection().Families.Select(f => f.Name).ToList();
+        var allFonts = installed.Families.Select(f => f.Name).ToList();
         foreach (var pin in new[] { "Segoe UI Light", "Segoe UI", "Segoe UI Semibold", "Bahnschrift", "Bahnschrift Light", "Consolas", "Georgia", "Segoe UI Variable Display" })
             if (allFonts.Contains(pin.Replace(" Light", "").Replace(" Semibold", "")) || allFonts.Contains(pin)) clockFont.Items.Add(pin);
         clockFont.Items.Add("──────────");

@@ -170,6 +170,7 @@ public sealed class WallpaperTray : IDisposable
                 // on is shared by every item's handler, so it tracks the live selection across
                 // clicks.
                 if (it.Checked) on.Remove(mon.Id); else on.Add(mon.Id);
+                it.Checked = !it.Checked;
                 // Every screen chosen means spanning them all.
                 _s.Screens = all.All(x => on.Contains(x.Id))
                     ? new List<string>()
@@ -185,6 +186,9 @@ public sealed class WallpaperTray : IDisposable
             // An empty list means span all screens, so a second click neither saves nor restarts.
             if (_s.Screens.Count == 0) return; // already spanning
             _s.Screens = new List<string>();
+            // Spanning chooses every screen, so the shared selection and the checks follow.
+            foreach (var x in all) on.Add(x.Id);
+            foreach (var o in screens.DropDownItems.OfType<ToolStripMenuItem>()) o.Checked = o != allSpan;
             SaveQuietly();
             _host.RestartWallpaper();
         });
@@ -247,8 +251,9 @@ public sealed class WallpaperTray : IDisposable
             startup.Checked = !startup.Checked;
             _s.WallpaperStartWithWindows = startup.Checked;
             SaveQuietly();
-            // The checkbox and saved setting stay changed even if updating autostart fails.
-            try { Autostart.Set(startup.Checked); } catch { }
+            // The checkbox and saved setting stay changed even if updating autostart fails; the
+            // failure is logged.
+            try { Autostart.Set(startup.Checked); } catch (Exception e) { Log.Write("tray autostart: " + e.Message); }
         });
         menu.Items.Add(startup);
 
@@ -319,7 +324,7 @@ public sealed class WallpaperTray : IDisposable
         try
         {
             // Started with no arguments; the new process starts in settings mode this way.
-            Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false })?.Dispose();
         }
         catch (Exception e) { Log.Write("tray settings: " + e.Message); }
     }

@@ -259,6 +259,8 @@ public sealed class ReefLayout
             // Rocks past z = 30 get no coral.
             if (a.Z > 30f) continue;
             var tri = b.Data.V;
+            // Normals take the inverse transpose, so squashed rocks keep their faces' true slope.
+            Matrix4x4.Invert(m, out var inv); Matrix4x4 nm = Matrix4x4.Transpose(inv);
             // The coral count depends on depth: 3 for far rocks, 3 + 1.5 * size in the mid ring,
             // and 4 + 4.5 * size near the front. A near rock of size 2 wants 13 before the quality
             // multiplier.
@@ -273,7 +275,7 @@ public sealed class ReefLayout
             for (int tries = 0; tries < want * 12 && done < want; tries++)
             {
                 var v = tri[rnd.Next(tri.Count)];
-                Vector3 n = Vector3.Normalize(Vector3.TransformNormal(v.Nrm, m));
+                Vector3 n = Vector3.Normalize(Vector3.TransformNormal(v.Nrm, nm));
                 // Only vertices whose world normal points mostly up (Y >= 0.35) take coral.
                 if (n.Y < 0.35f) continue;
                 Vector3 wp = Vector3.Transform(v.Pos, m);

@@ -479,8 +479,10 @@ public sealed class School
         // --- resolve into a velocity and orient ---
         Vector3 desDir = force.LengthSquared() > 1e-6f ? Vector3.Normalize(force) : f.Fwd;
         // Caps vertical heading at about 27°, so even strong floor or ceiling forces give slanted
-        // climbs, not vertical ones.
+        // climbs, not vertical ones: the horizontal part grows to keep the capped slope.
         desDir.Y = Math.Clamp(desDir.Y, -0.45f, 0.45f);
+        var flat = new Vector2(desDir.X, desDir.Z);
+        if (flat.LengthSquared() > 1e-8f) { flat = Vector2.Normalize(flat) * MathF.Sqrt(1 - desDir.Y * desDir.Y); desDir.X = flat.X; desDir.Z = flat.Y; }
         desDir = Vector3.Normalize(desDir);
 
         // smooth the desired heading before turning toward it

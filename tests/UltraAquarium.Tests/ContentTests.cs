@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Numerics;
 using Reef.Content;
 using Reef.Engine;
 
@@ -55,6 +56,16 @@ public class ContentTests
             if (slim is float s) Assert.True(ratio > s * 1.5f, $"a deeper design, a deeper body: {s} -> {ratio}");
             slim = ratio;
         }
+    }
+
+    [Fact]
+    public void ATubeSpongesLipFacesOutOfItsMouthAsItsWallFacesOut()
+    {
+        var m = Procedural.TubeSponges(3, Vector4.One);
+        Vector3 Face(int k) => Vector3.Cross(m.V[(int)m.I[k + 1]].Pos - m.V[(int)m.I[k]].Pos, m.V[(int)m.I[k + 2]].Pos - m.V[(int)m.I[k]].Pos);
+        Assert.True(Vector3.Dot(Face(0), m.V[(int)m.I[0]].Nrm) > 0);
+        // the last 12 x 2 triangles join the last sponge's outer rim to its inner wall
+        for (int k = m.I.Count - 72; k < m.I.Count; k += 3) Assert.True(Face(k).Y > 0, $"triangle {k / 3} faces down");
     }
 
     [Fact]

@@ -169,6 +169,40 @@ public class DesktopTests
         finally { Environment.SetEnvironmentVariable("REEF_TRAYTEST", null); host.Stop(); run.Join(30000); }
     }
 
+    [Fact]
+    public void TrayScreenItemsTakeTheirChecksSoAScreenCanBeDroppedAndAddedAgain()
+    {
+        // a second monitor on the stand-in desktop
+        var desk = (List<MonitorInfo>)typeof(Win32).GetField("s_screens", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        desk.Add(Monitors.Parse("1920x1080,1920x1080")[1]);
+        var s = Light();
+        Exception? failed = null;
+        // on a thread of its own, as the tray's menu lives
+        var tray = new Thread(() =>
+        {
+            try
+            {
+                var t = new UI.WallpaperTray(new Host(new Options { Mode = Mode.Wallpaper, SettingsObj = s }), s);
+                using var menu = (ContextMenuStrip)typeof(UI.WallpaperTray).GetMethod("BuildMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(t, null)!;
+                var items = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Screens").DropDownItems;
+                items[1].PerformClick();
+                Assert.Equal([@"\\.\DISPLAY1"], s.Screens);
+                Assert.False(((ToolStripMenuItem)items[1]).Checked);
+                items[1].PerformClick();
+                Assert.Empty(s.Screens);
+            }
+            catch (Exception e) { failed = e; }
+        });
+        tray.SetApartmentState(ApartmentState.STA);
+        try
+        {
+            tray.Start();
+            Assert.True(tray.Join(30000));
+            Assert.Null(failed);
+        }
+        finally { desk.RemoveAt(1); }
+    }
+
     private static ReefSettings Light() => new() { QualityLevel = 1, FishDensity = .2f, AdaptiveResolution = false, FeedKey = 'F' };
 
     private static Thread Start(Host host)
