@@ -1,18 +1,4 @@
-using System.Collections.Concurrent;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using Vortice.D3DCompiler;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Mathematics;
 using Microsoft.Win32;
-using SkiaSharp;
-using DC = System.Drawing.Color;
 
 namespace Reef
 {
@@ -23,7 +9,7 @@ namespace Reef
         public static void Set(bool on)
         {
             // Per-user Run key, created if absent, so only the current user's logon is affected.
-            using var k = Registry.CurrentUser.CreateSubKey(RunKey) !;
+            using var k = Registry.CurrentUser.CreateSubKey(RunKey)!;
             // Runs on every call, so the "ReefAquariumWallpaper" entry is removed whichever way on
             // is set; false makes a missing value a no-op rather than an exception.
             k.DeleteValue("ReefAquariumWallpaper", false);

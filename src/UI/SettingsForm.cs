@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using Reef.Audio;
 using Reef.Content;
 using Reef.Engine;
-using Reef.Rendering;
 
 namespace Reef.UI;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Reef.Content;
-using Reef.Rendering;
 
 namespace Reef.World;
 

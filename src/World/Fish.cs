@@ -1,5 +1,4 @@
 using System.Numerics;
-using Reef.Rendering;
 
 namespace Reef.World;
 

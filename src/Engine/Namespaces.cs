@@ -1,2 +1,0 @@
-namespace Reef.Render { }
-namespace Reef.Rendering { }
