@@ -33,7 +33,7 @@ public static class DisplayIds
             {
                 var src = new SourceName
                 {
-                    H = new Header { Type = DevicePathTypeSourceName,
+                    H = new Header { Type = DeviceInfoGetSourceName,
                         Size = (uint)Marshal.SizeOf<SourceName>(),
                         AdapterId = paths[i].Source.AdapterId, Id = paths[i].Source.Id },
                 };
@@ -41,7 +41,7 @@ public static class DisplayIds
                 if (DisplayConfigGetDeviceInfo(ref src) != 0 || string.IsNullOrEmpty(src.GdiName)) continue;
                 var tgt = new TargetName
                 {
-                    H = new Header { Type = DevicePathTypeTargetName,
+                    H = new Header { Type = DeviceInfoGetTargetName,
                         Size = (uint)Marshal.SizeOf<TargetName>(),
                         AdapterId = paths[i].Target.AdapterId, Id = paths[i].Target.Id },
                 };
@@ -73,7 +73,7 @@ public static class DisplayIds
     /// Limits the query to paths currently active, so detached monitors are not returned.
     /// </summary>
     private const uint QdcOnlyActivePaths = 2;
-    private const uint DevicePathTypeSourceName = 1, DevicePathTypeTargetName = 2;
+    private const uint DeviceInfoGetSourceName = 1, DeviceInfoGetTargetName = 2;
 
     [StructLayout(LayoutKind.Sequential)] private struct LUID { public uint Low; public int High; }
 

@@ -118,15 +118,15 @@ public sealed class Host : IDisposable
 
         if (_o.Mode == Mode.Full)
         {
-            _mutex = new System.Threading.Mutex(true, "Local\\Valdaro.UltraAquarium.Saver", out bool first);
+            _mutex = new System.Threading.Mutex(true, Wallpaper.SaverMutexName, out bool first);
             if (!first) return; // another instance is already on the screen
         }
         if (_o.Mode == Mode.Preview && _o.PreviewHwnd == 0) return;
 
         if (_o.Mode == Mode.Wallpaper)
         {
-            _mutex = new System.Threading.Mutex(false, "Local\\Valdaro.UltraAquarium.Wallpaper");
-            _wallStop = new EventWaitHandle(false, EventResetMode.ManualReset, "Local\\Valdaro.UltraAquarium.WallpaperStop");
+            _mutex = new System.Threading.Mutex(false, Wallpaper.MutexName);
+            _wallStop = new EventWaitHandle(false, EventResetMode.ManualReset, Wallpaper.StopEventName);
             // A second launch asks the first to stop, then takes over once it has.
             bool acquired = false;
             var sw = Stopwatch.StartNew();
@@ -377,14 +377,14 @@ public sealed class Host : IDisposable
             var u = Monitors.Union(real);
             // Width and height are scaled separately because the client area may no longer match
             // the wall's aspect after a resize.
-            float k = (float)cw / u.Width, ky = (float)ch / u.Height;
+            float kx = (float)cw / u.Width, ky = (float)ch / u.Height;
             return real.Select(m => m with
             {
                 Bounds = new RECT
                 {
-                    Left = (int)MathF.Round((m.Bounds.Left - u.Left) * k),
+                    Left = (int)MathF.Round((m.Bounds.Left - u.Left) * kx),
                     Top = (int)MathF.Round((m.Bounds.Top - u.Top) * ky),
-                    Right = (int)MathF.Round((m.Bounds.Right - u.Left) * k),
+                    Right = (int)MathF.Round((m.Bounds.Right - u.Left) * kx),
                     Bottom = (int)MathF.Round((m.Bounds.Bottom - u.Top) * ky),
                 },
             }).ToList();
@@ -459,7 +459,7 @@ public sealed class Host : IDisposable
 
         // The preview warms up 2 s of simulation and the other modes 4 s, so the first frame shows
         // fish already spread out.
-        _aq.Warmup(_o.Mode == Mode.Preview ? 2f : 4f); // start from a settled scene
+        _aq.Warmup(_o.Mode == Mode.Preview ? 2f : 4f);
 
         // Events only reach the sound through this handler, subscribed even with the sound off
         // so it can be turned on live. Rebuild subscribes again because a new Aquarium brings a
@@ -976,7 +976,7 @@ public sealed class Host : IDisposable
             _g.Ctx.Unmap(staging, 0);
             // The swap chain ignores alpha, so the rendered alpha is undefined. It is forced to
             // opaque so the PNG doesn't come out see-through.
-            for (int i = 3; i < pixels.Length; i += 4) pixels[i] = 255;   // opaque
+            for (int i = 3; i < pixels.Length; i += 4) pixels[i] = 255;
             // With more than one frame, "reef.png" becomes "reef_000.png", "reef_001.png" and so
             // on, next to the given path.
             string file = _o.Frames > 1
@@ -1128,7 +1128,7 @@ public sealed class Host : IDisposable
         _trayPaused = paused;
         // With -1, frameStart − (−1) is always over 0.5, so the next frame checks the pause state
         // again.
-        _lastPauseCheck = -1; // re-evaluate next frame
+        _lastPauseCheck = -1;
     }
     /// <summary>Stop and start again on a fresh desktop window (when the display layout changed).</summary>
     public void RestartWallpaper()

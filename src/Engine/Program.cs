@@ -53,7 +53,7 @@ public static class Resources
         using var bitmap = new Bitmap(s);
         // A Bitmap built from a stream needs that stream to stay open, so a copy is returned and
         // the stream can be closed.
-        return new Bitmap(bitmap); // detach from the stream
+        return new Bitmap(bitmap);
     }
 }
 
