@@ -379,7 +379,7 @@ public sealed class GpuFrameTimer : IDisposable
     /// </summary>
     const int N = 5;
     readonly Gpu _g;
-    readonly ID3D11Query[] _dj = new ID3D11Query[N], _a = new ID3D11Query[N], _b = new ID3D11Query[N];
+    readonly ID3D11Query[] _disjoint = new ID3D11Query[N], _start = new ID3D11Query[N], _end = new ID3D11Query[N];
     readonly bool[] _pending = new bool[N];
     int _cur;
     public double Ms;
@@ -389,9 +389,9 @@ public sealed class GpuFrameTimer : IDisposable
         _g = g;
         for (int i = 0; i < N; i++)
         {
-            _dj[i] = g.Device.CreateQuery(QueryType.TimestampDisjoint);
-            _a[i]  = g.Device.CreateQuery(QueryType.Timestamp);
-            _b[i]  = g.Device.CreateQuery(QueryType.Timestamp);
+            _disjoint[i] = g.Device.CreateQuery(QueryType.TimestampDisjoint);
+            _start[i] = g.Device.CreateQuery(QueryType.Timestamp);
+            _end[i] = g.Device.CreateQuery(QueryType.Timestamp);
         }
     }
 
@@ -401,8 +401,8 @@ public sealed class GpuFrameTimer : IDisposable
         // If every slot is still waiting, timing is skipped rather than reissuing a query whose
         // result has not been read.
         if (_pending[_cur]) return;
-        _g.Ctx.Begin(_dj[_cur]);
-        _g.Ctx.End(_a[_cur]);
+        _g.Ctx.Begin(_disjoint[_cur]);
+        _g.Ctx.End(_start[_cur]);
     }
 
     public void End()
@@ -410,8 +410,8 @@ public sealed class GpuFrameTimer : IDisposable
         // This slot's earlier queries have not been read back yet, so the frame goes untimed; the
         // slot still advances so Begin and End stay paired.
         if (_pending[_cur]) { _cur = (_cur + 1) % N; return; }
-        _g.Ctx.End(_b[_cur]);
-        _g.Ctx.End(_dj[_cur]);
+        _g.Ctx.End(_end[_cur]);
+        _g.Ctx.End(_disjoint[_cur]);
         _pending[_cur] = true;
         _cur = (_cur + 1) % N;
     }
@@ -423,9 +423,9 @@ public sealed class GpuFrameTimer : IDisposable
             if (!_pending[i]) continue;
             // DoNotFlush keeps the poll from forcing a flush; a slot that is not ready stays
             // pending and is tried again next frame.
-            if (!_g.Ctx.GetData<QueryDataTimestampDisjoint>(_dj[i], AsyncGetDataFlags.DoNotFlush, out var dj)) continue;
-            if (!_g.Ctx.GetData<ulong>(_a[i], AsyncGetDataFlags.DoNotFlush, out var t0)) continue;
-            if (!_g.Ctx.GetData<ulong>(_b[i], AsyncGetDataFlags.DoNotFlush, out var t1)) continue;
+            if (!_g.Ctx.GetData<QueryDataTimestampDisjoint>(_disjoint[i], AsyncGetDataFlags.DoNotFlush, out var dj)) continue;
+            if (!_g.Ctx.GetData<ulong>(_start[i], AsyncGetDataFlags.DoNotFlush, out var t0)) continue;
+            if (!_g.Ctx.GetData<ulong>(_end[i], AsyncGetDataFlags.DoNotFlush, out var t1)) continue;
             _pending[i] = false;
             // A disjoint interval, a zero frequency or a backwards clock gives no valid span, so
             // the sample is dropped but the slot is freed.
@@ -441,7 +441,7 @@ public sealed class GpuFrameTimer : IDisposable
 
     public void Dispose()
     {
-        for (int i = 0; i < N; i++) { _dj[i].Dispose(); _a[i].Dispose(); _b[i].Dispose(); }
+        for (int i = 0; i < N; i++) { _disjoint[i].Dispose(); _start[i].Dispose(); _end[i].Dispose(); }
     }
 }
 

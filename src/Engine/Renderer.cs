@@ -40,7 +40,7 @@ public sealed class Renderer : IDisposable
     // Batches (grouped by (mesh, texture, material))
     sealed class BatchGpu
     {
-        public StaticBatch B = null!;
+        public StaticBatch Batch = null!;
         public GpuMesh Mesh = null!, ShadowMesh = null!;
         public Gpu.Tex? Tex;
         public uint Offset, Count;              // instance range (depth+shadow)
@@ -163,15 +163,14 @@ public sealed class Renderer : IDisposable
         var webp = Path.ChangeExtension(ext, ".webp"); if (File.Exists(webp)) return File.ReadAllBytes(webp);
 
         var asm = typeof(Renderer).Assembly;
-        string want = name; // Assets/Fish/x.jpg
-        using var s = asm.GetManifestResourceStream(want)
-            ?? asm.GetManifestResourceNames().Where(n => n.Replace('\\', '/').Equals(want, StringComparison.OrdinalIgnoreCase))
+        using var s = asm.GetManifestResourceStream(name)
+            ?? asm.GetManifestResourceNames().Where(n => n.Replace('\\', '/').Equals(name, StringComparison.OrdinalIgnoreCase))
                   .Select(n => asm.GetManifestResourceStream(n)).FirstOrDefault()
-            ?? throw new FileNotFoundException(want);
+            ?? throw new FileNotFoundException(name);
         using var m = new MemoryStream(); s.CopyTo(m); return m.ToArray();
     }
 
-    /// <summary>Decode an embedded JPG/PNG into RGBA:  public wrapper for the Renderer.</summary>
+    /// <summary>Decode an asset image (loose file or embedded resource) into BGRA.</summary>
     public static RawImage LoadImage(string name) => RawImage.Decode(new MemoryStream(ResourceBytes(name)));
 
     /// <summary>Load species bodies (generate meshes in parallel, then sequential upload).</summary>
@@ -282,13 +281,13 @@ public sealed class Renderer : IDisposable
             }).OrderBy(t => t.Item3).ToList();
             _batches.Add(new BatchGpu
             {
-                B = b, Mesh = mesh, ShadowMesh = shadow, Tex = tex, Offset = (uint)allInst.Count, Count = (uint)inst.Count,
+                Batch = b, Mesh = mesh, ShadowMesh = shadow, Tex = tex, Offset = (uint)allInst.Count, Count = (uint)inst.Count,
                 Spheres = inst.Select(t => t.Item2).ToArray(),
                 Sways = b.Instances.Any(si => si.Params.X > 1e-4f)
             });
             allInst.AddRange(inst.Select(t => t.si));
         }
-        _batches.Sort((a, b) => ii(a).CompareTo(ii(b)));
+        _batches.Sort((a, b) => MaterialDrawOrder(a).CompareTo(MaterialDrawOrder(b)));
         // An immutable structured buffer cannot be created empty. With no instances, a single
         // default element stands in, and no batch reads it because every Count is 0.
         var arr = allInst.Count > 0 ? allInst.ToArray() : new StaticInstance[1];
@@ -298,7 +297,7 @@ public sealed class Renderer : IDisposable
     /// <summary>
     /// Draw order by material: 1, then 3, then 0, then anything else.
     /// </summary>
-    static int ii(BatchGpu b) => b.B.Material switch { 1 => 0, 3 => 1, 0 => 2, _ => 3 };
+    static int MaterialDrawOrder(BatchGpu b) => b.Batch.Material switch { 1 => 0, 3 => 1, 0 => 2, _ => 3 };
 
     public void Resize(int outW, int outH)
     {
@@ -348,7 +347,7 @@ public sealed class Renderer : IDisposable
     // ---------------- per-frame ----------------
     FrameCB MakeFrame(Aquarium aq, View v, System.Numerics.Matrix4x4 sun)
     {
-        var l = aq.Light; var s = aq.Settings; _ = s;
+        var l = aq.Light;
         return new FrameCB
         {
             ViewProj = v.ViewProj, InvViewProj = v.InvViewProj, LightViewProj = sun,
@@ -431,12 +430,12 @@ public sealed class Renderer : IDisposable
         // azimuth arrays parallel to keys[] then grouped-ordered
         for (int i = 0; i < total; i++)
         {
-            var water = i < nf ? aq.School.Fish[i].Pos : aq.Events.Active[i - nf].Body.Pos;
+            var pos = i < nf ? aq.School.Fish[i].Pos : aq.Events.Active[i - nf].Body.Pos;
             // Sort key is bucket*16 plus azimuth mapped from -π..π into 0..8. The azimuth term
             // stays below 16, so the sort groups by bucket first and then orders by azimuth within
             // it. This matches the slices computed above and keeps the visible fish of a bucket
             // contiguous.
-            _fishOrder[i] = i; _fishAz[i] = keys[i] * 16f + ((MathF.Atan2(water.X - eye.X, water.Z - eye.Z) / MathF.PI + 1f) * 4f);
+            _fishOrder[i] = i; _fishAz[i] = keys[i] * 16f + ((MathF.Atan2(pos.X - eye.X, pos.Z - eye.Z) / MathF.PI + 1f) * 4f);
         }
         // After sorting, _fishOrder[i] is the source fish for instance slot i. Both the instance
         // data and the cull spheres are written in slot order.
@@ -538,7 +537,7 @@ public sealed class Renderer : IDisposable
         DrawnInstances = 0;
         // The cull frustum is the camera's, so it would drop off-screen casters whose shadows land
         // on screen. Shadow passes therefore draw everything.
-        SetCullView(null); // shadow pass draws ALL batched instances (culling uses the wrong frustum for casters)
+        SetCullView(null);
         if (Quality.ShadowSize > 0)
         {
             var l = aq.Light.SunDir;
@@ -579,15 +578,14 @@ public sealed class Renderer : IDisposable
         bool useMsa = Quality.Msaa >= 4; // alpha-to-coverage feathers the alpha edges
         foreach (var v in views)
         {
-            var fr = MakeFrame(aq, v, sun);
-            SetFrame(fr);
+            SetFrame(MakeFrame(aq, v, sun));
             SetViewport(v.Pixels.Left, v.Pixels.Top, v.Pixels.Width, v.Pixels.Height);
             _c.RSSetState(_g.CullNoneScissor);
             _c.OMSetDepthStencilState(_g.DepthOff); _c.OMSetBlendState(_g.Opaque);
             // The background, particle and quad draws generate vertices from SV_VertexID, so no
             // input layout is bound for them.
-            _c.IASetInputLayout(null); // fullscreen draw ignores vertex data; clear stale buffer layout
-            _g.Upload(_bgCB, new BgCB { SurfaceOn = aq.Settings.SurfaceVisible != false ? 1 : 0 });
+            _c.IASetInputLayout(null);
+            _g.Upload(_bgCB, new BgCB { SurfaceOn = aq.Settings.SurfaceVisible ? 1 : 0 });
             _c.PSSetConstantBuffer(1, _bgCB);
             _c.VSSetShader(_bgVS); _c.PSSetShader(_bgPS);
             _c.Draw(3, 0);
@@ -743,7 +741,7 @@ public sealed class Renderer : IDisposable
             post.CanvasUV = v.CanvasUV;
             _g.Upload(_postCB, post);
             _c.PSSetConstantBuffer(1, _postCB);
-            var fr = MakeFrame(aq, v, sun); SetFrame(fr);
+            SetFrame(MakeFrame(aq, v, sun));
             SetViewport(v.OutputPixels.Left, v.OutputPixels.Top, v.OutputPixels.Width, v.OutputPixels.Height);
             _c.Draw(3, 0);
         }
@@ -772,7 +770,7 @@ public sealed class Renderer : IDisposable
         _c.OMSetBlendState(_g.Opaque);
         // Slots 0–10 are cleared so nothing read this frame is still bound when it becomes a
         // render or depth target again. Slot 11 keeps the noise volume.
-        for (uint s = 0; s < 11; s++) _c.PSSetShaderResource(s, null); // unbind all pixel shader resources
+        for (uint s = 0; s < 11; s++) _c.PSSetShaderResource(s, null);
         _c.OMSetRenderTargets(Array.Empty<ID3D11RenderTargetView>());
         Profiler.Mark("overlays");
         FrameTimer.End();
@@ -792,32 +790,32 @@ public sealed class Renderer : IDisposable
         {
             if (b.Count == 0) continue;
             // Material 2 never casts. With plant shadows off, only material 1 casts.
-            if (shadow && (!b.B.CastShadow || b.B.Material == 2 || (!Quality.PlantShadows && b.B.Material != 1))) continue;
+            if (shadow && (!b.Batch.CastShadow || b.Batch.Material == 2 || (!Quality.PlantShadows && b.Batch.Material != 1))) continue;
             // which=1 draws the static part for the cached shadow and which=2 the swaying part per
             // frame. which=0 draws every batch.
-            if (which == 1 && b.Sways) continue; // cached shadow: non-swaying geometry only (swaying ones are the per-frame part)
+            if (which == 1 && b.Sways) continue;
             if (which == 2 && !b.Sways) continue;
-            if (Options.Debug.Length > 0 && Options.Debug.Contains("nomat" + b.B.Material)) continue;
+            if (Options.Debug.Length > 0 && Options.Debug.Contains("nomat" + b.Batch.Material)) continue;
             // instances are sorted by azimuth around the eye, so the visible ones form one range
             var (vs, vn) = shadow ? (0, (int)b.Count) : VisibleRange(b.Spheres);
             if (vn == 0) continue; // whole batch off-screen
             if (!shadow)
             {
                 // The material index is clamped to the four compiled pixel-shader variants.
-                _c.PSSetShader(_worldPS[Math.Clamp(b.B.Material, 0, 3)]);
+                _c.PSSetShader(_worldPS[Math.Clamp(b.Batch.Material, 0, 3)]);
                 DrawnInstances += vn;
             }
             _g.Upload(_worldCB, new WorldDrawCB
             {
-                InstanceOffset = b.Offset + (uint)vs, Spec = b.B.Spec, Rough = b.B.Rough,
-                AlphaTest = .5f, Extra = new(b.B.Bump, alphaClip, 0, 0)
+                InstanceOffset = b.Offset + (uint)vs, Spec = b.Batch.Spec, Rough = b.Batch.Rough,
+                AlphaTest = .5f, Extra = new(b.Batch.Bump, alphaClip, 0, 0)
             });
             _c.VSSetConstantBuffer(1, _worldCB); _c.PSSetConstantBuffer(1, _worldCB);
             _c.PSSetShaderResource(1, b.Tex?.Srv ?? _white.Srv);
             var mesh = shadow ? b.ShadowMesh : b.Mesh;
             mesh.Bind(_c);
             _c.DrawIndexedInstanced(mesh.IndexCount, (uint)vn, 0, 0, 0);
-            if (!shadow && (Profiler?.Active ?? false)) Profiler!.Mark("material" + b.B.Material);
+            if (!shadow && (Profiler?.Active ?? false)) Profiler!.Mark("material" + b.Batch.Material);
         }
     }
 
@@ -834,7 +832,7 @@ public sealed class Renderer : IDisposable
         {
             var sg = _species[sp];
             // LOD2 fish are skipped in the shadow pass.
-            if (shadow && lod == 2) continue; // LOD2: too small to cast a shadow that matters
+            if (shadow && lod == 2) continue;
             // sphere cull over this bucket's slice
             int vs, vn;
             if (!shadow) { var (a, n) = VisibleRange(_fishSph.AsSpan(start, count)); vs = a; vn = n; }
