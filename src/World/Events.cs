@@ -123,9 +123,7 @@ public sealed class Events
             // dropped once it reaches the end.
             v.T = Math.Clamp(v.S / MathF.Max(total, 0.01f), 0f, 1f);
             if (v.T >= 1f) { Active.RemoveAt(i); continue; }
-            var b2 = VisitorSpecies[v.Species];
             var f = v.Body;
-            float lt = v.T;
             var pos = PathAt(v, v.S);
             // pure pursuit: head along the velocity that takes us to pos
             var vel = (pos - f.Pos) / MathF.Max(dt, 1e-4f);
@@ -140,17 +138,17 @@ public sealed class Events
                 // Yaw is measured in the horizontal plane. The tiny X offset keeps Normalize from
                 // getting a zero vector when the heading is vertical.
                 var a = Vector3.Normalize(new Vector3(prev.X, 0, prev.Z) + new Vector3(1e-5f, 0, 0));
-                var bb = Vector3.Normalize(new Vector3(next.X, 0, next.Z) + new Vector3(1e-5f, 0, 0));
+                var b = Vector3.Normalize(new Vector3(next.X, 0, next.Z) + new Vector3(1e-5f, 0, 0));
                 // The signed horizontal angle per frame, divided by dt, gives radians per second.
                 // It is clamped to ±3.
-                float yaw = MathF.Atan2(Vector3.Cross(a, bb).Y, Vector3.Dot(a, bb)) / MathF.Max(dt, 1e-4f);
+                float yaw = MathF.Atan2(Vector3.Cross(a, b).Y, Vector3.Dot(a, b)) / MathF.Max(dt, 1e-4f);
                 f.YawRate += (Math.Clamp(yaw, -3f, 3f) - f.YawRate) * MathF.Min(1f, dt * 3f);
                 f.Fwd = next;
                 f.Speed = vel.Length();
             }
             f.Pos = pos;
             // body lag (drag): bend grows with yaw rate, trails off when straightening
-            float bendTarget = Math.Clamp(-(f.YawRate / MathF.Max(f.Speed, 0.1f)) * f.Len * (b2.Manta ? 0.3f : 0.5f), -0.4f, 0.4f);
+            float bendTarget = Math.Clamp(-(f.YawRate / MathF.Max(f.Speed, 0.1f)) * f.Len * (sp.Manta ? 0.3f : 0.5f), -0.4f, 0.4f);
             f.Bend += (bendTarget - f.Bend) * MathF.Min(1f, dt * 3f);
             // live bank: lean into the turn
             {
@@ -158,18 +156,18 @@ public sealed class Events
                 // heading.
                 var fl = Vector3.Normalize(Vector3.Cross(f.Fwd, Vector3.UnitY) + new Vector3(0, 0, 1e-5f));
                 var up = Vector3.Normalize(Vector3.Cross(fl, f.Fwd));
-                float roll = Math.Clamp(f.YawRate * (b2.Manta ? 0.8f : 0.45f), -0.6f, 0.6f);
+                float roll = Math.Clamp(f.YawRate * (sp.Manta ? 0.8f : 0.45f), -0.6f, 0.6f);
                 f.Up = Vector3.Normalize(up * MathF.Cos(roll) + fl * MathF.Sin(roll));
             }
             // Tail frequency follows the speed profile, capped at 2.2. At profile 1 the multiplier
             // is 1.1.
-            f.Phase += dt * MathF.PI * 2f * b2.TailHz * (0.6f + 0.5f * MathF.Min(speed, 2.2f));
+            f.Phase += dt * MathF.PI * 2f * sp.TailHz * (0.6f + 0.5f * MathF.Min(speed, 2.2f));
             // gentle fade in/out
-            f.Fade = MathF.Min(1f, MathF.Min(lt, 1f - lt) * 12f);
+            f.Fade = MathF.Min(1f, MathF.Min(v.T, 1f - v.T) * 12f);
             // visitors are threats to the school, classed by size
-            float threat = v.Id switch { "shark" => 4.5f, "turtle" => 1.6f, "manta" => 2.6f, _ => 0f };
+            float threatRadius = v.Id switch { "shark" => 4.5f, "turtle" => 1.6f, "manta" => 2.6f, _ => 0f };
             // Whales and bait balls add no threat.
-            if (threat > 0) school.Threats.Add(new Threat(f.Pos, threat, v.Id == "shark" ? 1.6f : 0.6f));
+            if (threatRadius > 0) school.Threats.Add(new Threat(f.Pos, threatRadius, v.Id == "shark" ? 1.6f : 0.6f));
         }
     }
 
@@ -243,14 +241,14 @@ public sealed class Events
         // An unknown species id spawns nothing.
         if (sp < 0) return;
         var def = VisitorSpecies[sp];
-        float height = id switch
+        float passZ = id switch
         {
             "turtle" => R(2.2f, 5f),
             "manta" => R(4f, 8f),
             "shark" => R(4.5f, 9f),
             _ => R(26f, 34f),
         };
-        float speed = id switch
+        float passY = id switch
         {
             "turtle" => R(1.4f, 3.2f),
             "manta" => R(2.6f, 3.8f),
@@ -262,13 +260,13 @@ public sealed class Events
             "shark" => 1.86f, "turtle" => 1.9375f, "manta" => 2.0149999f, _ => 1f,
         };
         float len = def.Length * lenScale * R(0.9f, 1.1f);
-        float offEnd = _rig.HalfWidthAt(height, len * 0.8f + 1.5f);
+        float offEnd = _rig.HalfWidthAt(passZ, len * 0.8f + 1.5f);
         // Whales get one waypoint; the others get 2 to 4, since the upper bound is exclusive.
         int n = id == "whale" ? 1 : _rnd.Next(2, 5);
         // The extra 2 units outward form the spline's lead-in control point.
-        var pts = new List<Vector3> { new Vector3(-offEnd * dir - dir * 2.0f, speed, height), new Vector3(-offEnd * dir, speed, height) };
-        float minz = id switch { "turtle" => 1.8f, "manta" => 3.2f, "shark" => 3f, _ => height - 3 };
-        float maxz = id switch { "turtle" => 6f, "manta" => 9f, "shark" => 10f, _ => height + 3 };
+        var pts = new List<Vector3> { new Vector3(-offEnd * dir - dir * 2.0f, passY, passZ), new Vector3(-offEnd * dir, passY, passZ) };
+        float minz = id switch { "turtle" => 1.8f, "manta" => 3.2f, "shark" => 3f, _ => passZ - 3 };
+        float maxz = id switch { "turtle" => 6f, "manta" => 9f, "shark" => 10f, _ => passZ + 3 };
         for (int i = 1; i <= n; i++)
         {
             float f = i / (float)(n + 1);
@@ -281,16 +279,15 @@ public sealed class Events
             float floor = _reef.Floor(x, z);
             // Keeps the body 0.6 plus 15% of its length above the floor and 0.8 below the surface.
             // Where the floor rises too near the surface (the whale's far pass), the surface bound wins.
-            float y = Math.Clamp(speed + R(-1.2f, 1.2f), MathF.Min(floor + 0.6f + len * 0.15f, _reef.SurfaceY - 0.8f), _reef.SurfaceY - 0.8f);
+            float y = Math.Clamp(passY + R(-1.2f, 1.2f), MathF.Min(floor + 0.6f + len * 0.15f, _reef.SurfaceY - 0.8f), _reef.SurfaceY - 0.8f);
             pts.Add(new Vector3(x, y, z));
         }
-        float endz = Math.Clamp(height + R(-2, 2), minz, maxz);
+        float endz = Math.Clamp(passZ + R(-2, 2), minz, maxz);
         float endx = _rig.HalfWidthAt(endz, len * 0.8f + 1.5f) * dir;
-        pts.Add(new Vector3(endx, speed + R(-0.6f, 0.6f), endz));
-        pts.Add(new Vector3(endx + dir * 2.0f, speed, endz));
+        pts.Add(new Vector3(endx, passY + R(-0.6f, 0.6f), endz));
+        pts.Add(new Vector3(endx + dir * 2.0f, passY, endz));
         var v = new Visitor { Id = id, Species = sp, Seed = R(0, 6.28f), From = pts[1], To = pts[^2], Weave = 0f, Speed = def.Speed * R(0.85f, 1.1f), NextBurst = R(2f, 6f) };
         BuildPath(v, pts);
-        v.S = v.Dist[^1] > 0 ? 0f : 0f;
         // Seconds at base speed only. The per-species speed profile changes the real time.
         v.Duration = v.Dist[^1] / v.Speed;
         // Starts at the path's start, facing the travel direction.

@@ -255,16 +255,16 @@ public sealed class ReefLayout
         {
             StaticBatch b = item.b;
             Matrix4x4 m = item.m; float size = item.size;
-            Vector3 a = Vector3.Transform(Vector3.Zero, m);
+            Vector3 rockPos = Vector3.Transform(Vector3.Zero, m);
             // Rocks past z = 30 get no coral.
-            if (a.Z > 30f) continue;
-            var tri = b.Data.V;
+            if (rockPos.Z > 30f) continue;
+            var verts = b.Data.V;
             // Normals take the inverse transpose, so squashed rocks keep their faces' true slope.
             Matrix4x4.Invert(m, out var inv); Matrix4x4 nm = Matrix4x4.Transpose(inv);
             // The coral count depends on depth: 3 for far rocks, 3 + 1.5 * size in the mid ring,
             // and 4 + 4.5 * size near the front. A near rock of size 2 wants 13 before the quality
             // multiplier.
-            int want = a.Z > 20f ? 3 : a.Z > 11f
+            int want = rockPos.Z > 20f ? 3 : rockPos.Z > 11f
                 ? (int)MathF.Round(3 + size * 1.5f)      // mid ring
                 : (int)MathF.Round(4 + size * 4.5f);     // near rocks: thick coral pile
             // At least one coral is always requested, even at the lowest CoralMul.
@@ -274,7 +274,7 @@ public sealed class ReefLayout
             // fewer corals instead of looping.
             for (int tries = 0; tries < want * 12 && done < want; tries++)
             {
-                var v = tri[rnd.Next(tri.Count)];
+                var v = verts[rnd.Next(verts.Count)];
                 Vector3 n = Vector3.Normalize(Vector3.TransformNormal(v.Nrm, nm));
                 // Only vertices whose world normal points mostly up (Y >= 0.35) take coral.
                 if (n.Y < 0.35f) continue;
@@ -283,7 +283,7 @@ public sealed class ReefLayout
                 if (wp.Y < Floor(wp.X, wp.Z) + 0.12f) continue;
                 // The spot is pushed 0.03 into the surface along the normal so the coral base is
                 // embedded.
-                Palette(wp - n * 0.03f, n);
+                PlacePaletteOnRock(wp - n * 0.03f, n);
                 done++;
             }
         }
@@ -459,7 +459,7 @@ public sealed class ReefLayout
         Batches.RemoveAll(b => b.Instances.Count == 0);
 
         // ===== helpers =====
-        void Palette(Vector3 q, Vector3 nrm)
+        void PlacePaletteOnRock(Vector3 q, Vector3 nrm)
         {
             // A cumulative weighted pick: the first entry whose running weight reaches the pick
             // wins.

@@ -341,9 +341,9 @@ public sealed class School
                 f.Timer = napping ? R(8, 20) : R(3, 8);
             }
             Vector3 to = f.Home - f.Pos;
-            float d2 = to.Length();
-            force += to / MathF.Max(d2, 1e-3f) * 1.2f;
-            desSpeed *= napping ? Math.Clamp(d2, 0.08f, 0.6f) : Math.Clamp(d2 * 1.2f, 0.2f, 1f);
+            float dist = to.Length();
+            force += to / MathF.Max(dist, 1e-3f) * 1.2f;
+            desSpeed *= napping ? Math.Clamp(dist, 0.08f, 0.6f) : Math.Clamp(dist * 1.2f, 0.2f, 1f);
             if (sp.Behavior == Behavior.Bottom && !napping)
             {
                 float fl = _reef.Floor(f.Pos.X, f.Pos.Z);
@@ -535,9 +535,9 @@ public sealed class School
         float wantBank = Math.Clamp(f.YawRate * 0.22f, -0.45f, 0.45f);
         f.Bank += (wantBank - f.Bank) * MathF.Min(1f, dt * 3f);
         // The small Z offset keeps the cross product nonzero when Fwd is vertical.
-        Vector3 world = Vector3.Normalize(Vector3.Cross(f.Fwd, Vector3.UnitY) + new Vector3(0, 0, 1e-5f));
-        Vector3 side = Vector3.Normalize(Vector3.Cross(world, f.Fwd));
-        f.Up = Vector3.Normalize(side * MathF.Cos(f.Bank) + world * MathF.Sin(f.Bank));
+        Vector3 lateral = Vector3.Normalize(Vector3.Cross(f.Fwd, Vector3.UnitY) + new Vector3(0, 0, 1e-5f));
+        Vector3 up = Vector3.Normalize(Vector3.Cross(lateral, f.Fwd));
+        f.Up = Vector3.Normalize(up * MathF.Cos(f.Bank) + lateral * MathF.Sin(f.Bank));
 
         // --- the tail: beats faster with relative speed and with turning ---
         float speedRatio = f.Speed / MathF.Max(f.Cruise * SpeedMul, 0.02f);

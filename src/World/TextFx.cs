@@ -198,8 +198,7 @@ public sealed class TextFx
 
             if (t.Floating && fade > 0)
             {
-                var targets = t.Placement == TextPlacement.Center ? TextPlacement.Center : t.Placement;
-                foreach (var v in TargetViews(targets))
+                foreach (var v in TargetViews(t.Placement))
                 {
                     // VerticalPosition 0 is the top (ndcY 1), 0.5 the middle and 1 the bottom.
                     float ndcY = 1f - 2f * t.VerticalPosition;
@@ -218,7 +217,7 @@ public sealed class TextFx
             if (t.Bubbles && _showT >= 0 && !_bubblesDone)
             {
                 _bubblesDone = true;
-                var v = TargetViews(t.Placement == TextPlacement.Center ? TextPlacement.Center : t.Placement).First();
+                var v = TargetViews(t.Placement).First();
                 var centre = WorldAt(v, 0f, 1f - 2f * t.VerticalPosition, depth + 0.4f);
                 float h = 0.6f * t.Size;
                 float w = h * aspect;
@@ -275,7 +274,7 @@ public sealed class TextFx
 
             if (t.Sand)
             {
-                var v = TargetViews(t.Placement == TextPlacement.Center ? TextPlacement.Center : t.Placement).First();
+                var v = TargetViews(t.Placement).First();
                 float dist = 1.6f;
                 var centre = WorldAt(v, 0f, -0.75f, dist);
                 // Never wider than 1.6 times the view's half width at that distance.
@@ -300,7 +299,7 @@ public sealed class TextFx
             // The small slot shows seconds when enabled, otherwise AM/PM; in 12-hour mode with
             // seconds, AM/PM is not shown.
             string second = t.Clock && t.ClockSeconds ? now.ToString("ss")
-                          : (ap.Length > 0 ? ap : "");
+                          : ap;
             string dateStr = t.Date ? (t.ClockDateFormat switch
             {
                 ClockDateFormat.Short => now.ToString("ddd, MMM d"),
@@ -328,35 +327,35 @@ public sealed class TextFx
             }
             // Copied to a local so the lambda keeps this frame's image.
             var img = _clockImg;
-            float clk = (float)img.W / img.H;
+            float clockAspect = (float)img.W / img.H;
             foreach (var v in TargetViews(t.ClockPlacement))
             {
                 var r = t.ClockPlacement == TextPlacement.SpanAll ? CanvasRect() : v.OutputPixels;
                 // Example: 1080 px tall with date and clock at size 1 gives 183.6 px; Minimal
                 // scales that by 0.7.
-                float tickH = r.Height * (t.Date && t.Clock ? 0.17f : t.Clock ? 0.13f : 0.07f)
+                float clockH = r.Height * (t.Date && t.Clock ? 0.17f : t.Clock ? 0.13f : 0.07f)
                               * Math.Clamp(t.ClockSize, 0.4f, 2.5f)
                               * (look == ClockArt.Look.Minimal ? 0.7f : 1f);
-                float tickW = tickH * clk;
+                float clockW = clockH * clockAspect;
                 float marginX = r.Width * 0.02f, marginY = r.Height * 0.035f;
                 // TopCenter and Center are centred; every other corner not listed goes right.
                 float x = t.ClockCorner switch
                 {
                     ClockCorner.TopLeft or ClockCorner.BottomLeft => r.Left + marginX,
-                    ClockCorner.TopCenter or ClockCorner.Center => r.Left + (r.Width - tickW) / 2f,
-                    _ => r.Right - tickW - marginX,
+                    ClockCorner.TopCenter or ClockCorner.Center => r.Left + (r.Width - clockW) / 2f,
+                    _ => r.Right - clockW - marginX,
                 };
                 float y = t.ClockCorner switch
                 {
                     ClockCorner.BottomLeft or ClockCorner.BottomRight
-                        => r.Bottom - tickH - marginY - r.Height * 0.03f,
-                    ClockCorner.Center => r.Top + (r.Height - tickH) / 2f,
+                        => r.Bottom - clockH - marginY - r.Height * 0.03f,
+                    ClockCorner.Center => r.Top + (r.Height - clockH) / 2f,
                     _ => r.Top + marginY,
                 };
                 Overlays.Add(new OverlayItem
                 {
                     Key = key, Make = () => img, Style = OverlayStyle.Image,
-                    Rect = new RectangleF(x, y, tickW, tickH), Color = Vector3.One,
+                    Rect = new RectangleF(x, y, clockW, clockH), Color = Vector3.One,
                     Opacity = Math.Clamp(t.ClockOpacity, 0.1f, 1f),
                 });
             }
@@ -433,24 +432,24 @@ public sealed class TextFx
         if (!_s.Text.FishSchool) return;
         // Only small schoolers (length up to 0.20) take part; below 30 of them no text forms and
         // the fish stay free.
-        var group = school.Groups.Where(g => school.Species[g.Species].Behavior == Behavior.School
-                                          && school.Species[g.Species].Length <= 0.20f)
-                             .SelectMany(g => g.Members).ToList();
-        if (group.Count < 30) return;
+        var schoolers = school.Groups.Where(g => school.Species[g.Species].Behavior == Behavior.School
+                                              && school.Species[g.Species].Length <= 0.20f)
+                                 .SelectMany(g => g.Members).ToList();
+        if (schoolers.Count < 30) return;
 
-        var v = TargetViews(_s.Text.Placement == TextPlacement.Center ? TextPlacement.Center : _s.Text.Placement).First();
+        var v = TargetViews(_s.Text.Placement).First();
         float dist = 2.9f;
         var centre = WorldAt(v, 0f, 1f - 2f * _s.Text.VerticalPosition, dist);
         var raster = TextArt.Render(msg, _s.Text.FontFamily, 120f, 0.05f, 0.02f);
         float h = 1.1f * _s.Text.Size;
         float w = h * raster.W / raster.H;
-        float halfV = _rig.HalfWidthAt(dist) * 1.85f;
-        // Too wide: both sides shrink, keeping the aspect. Example: h 1.1, w 4.4, halfV 3 gives h
+        float maxW = _rig.HalfWidthAt(dist) * 1.85f;
+        // Too wide: both sides shrink, keeping the aspect. Example: h 1.1, w 4.4, maxW 3 gives h
         // 0.75, w 3.
-        if (w > halfV) { h *= halfV / w; w = halfV; }
+        if (w > maxW) { h *= maxW / w; w = maxW; }
 
         // Four points per fish, clamped to 200..1400.
-        var points = TextArt.SamplePoints(raster, Math.Clamp(group.Count * 4, 200, 1400), 5)
+        var points = TextArt.SamplePoints(raster, Math.Clamp(schoolers.Count * 4, 200, 1400), 5)
             .Select(p => centre + new Vector3((p.X - 0.5f) * w, (0.5f - p.Y) * h, 0)).ToList();
 
         // The sampled glyph points, routed into one walk from the left-most point.
@@ -485,14 +484,14 @@ public sealed class TextFx
         _textRate = 0.14f / MathF.Max(step, 0.005f);
 
         // Start from where they are, in order.
-        var byNearness = group.OrderBy(i => school.Fish[i].Pos.X).ToList();
+        var leftToRight = schoolers.OrderBy(i => school.Fish[i].Pos.X).ToList();
         _formingFish.Clear(); _fishU.Clear();
-        for (int k = 0; k < byNearness.Count; k++)
+        for (int k = 0; k < leftToRight.Count; k++)
         {
-            float u = (float)k / byNearness.Count * Math.Min(_arcStart, _textPath.Length);
-            _formingFish.Add(byNearness[k]);
+            float u = (float)k / leftToRight.Count * Math.Min(_arcStart, _textPath.Length);
+            _formingFish.Add(leftToRight[k]);
             _fishU.Add(u);
-            school.Fish[byNearness[k]].TextTarget = PathPoint(u);
+            school.Fish[leftToRight[k]].TextTarget = PathPoint(u);
         }
     }
 
@@ -566,7 +565,7 @@ public sealed class TextFx
             if (i < school.Fish.Count)
             {
                 school.Fish[i].TextTarget = null;
-                school.Fish[i].TextAhead = System.Numerics.Vector3.Zero;
+                school.Fish[i].TextAhead = Vector3.Zero;
             }
         _formingFish.Clear();
         _fishU.Clear();
