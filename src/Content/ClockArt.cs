@@ -10,31 +10,30 @@ public static class ClockArt
     public static RawImage Render(string time, string seconds, string date,
         string family, SKColor color, Look look, bool alignRight)
     {
-        float base_ = 48f;
+        float baseSize = 48f;
         using var tf = Face(family, look == Look.Bold ? SKFontStyleWeight.Bold : SKFontStyleWeight.Light, look == Look.Bold);
         using var tfS = Face(family, look == Look.Bold ? SKFontStyleWeight.SemiBold : SKFontStyleWeight.Normal, look == Look.Bold);
 
         using var big = new SKFont(tf, 200f) { Edging = SKFontEdging.Antialias, Subpixel = true };
         using var secF = new SKFont(tf, 84f) { Edging = SKFontEdging.Antialias, Subpixel = true };
-        using var dateF = new SKFont(tfS, base_) { Edging = SKFontEdging.Antialias, Subpixel = true };
-        using var paint = new SKPaint { IsAntialias = true };
+        using var dateF = new SKFont(tfS, baseSize) { Edging = SKFontEdging.Antialias, Subpixel = true };
 
-        float wBig = time.Length > 0 ? M(big, time) : 0;
-        float wSec = seconds.Length > 0 ? M(secF, seconds) + 12 : 0;
-        float dateSpacing = base_ * 0.06f;
+        float wBig = time.Length > 0 ? Measure(big, time) : 0;
+        float wSec = seconds.Length > 0 ? Measure(secF, seconds) + 12 : 0;
+        float dateSpacing = baseSize * 0.06f;
         // Draw adds dateSpacing after every character, so the width adds one gap per pair of
-        // characters. With base_ 48 the gap is 2.88, and a 5-character date gains 4 × 2.88 =
+        // characters. With baseSize 48 the gap is 2.88, and a 5-character date gains 4 × 2.88 =
         // 11.52.
-        float wDate = date.Length > 0 ? M(dateF, date) + dateSpacing * Math.Max(0, date.Length - 1) : 0;
+        float wDate = date.Length > 0 ? Measure(dateF, date) + dateSpacing * Math.Max(0, date.Length - 1) : 0;
         float contentW = MathF.Max(wBig + wSec, wDate);
         // Height per row: 204 for the time line, a 32 gap only when both rows show, and 48 × 1.25
         // = 60 for the date.
-        float lines = (time.Length > 0 ? 204f : 0) + (time.Length > 0 && date.Length > 0 ? 32f : 0) + (date.Length > 0 ? base_ * 1.25f : 0);
+        float contentH = (time.Length > 0 ? 204f : 0) + (time.Length > 0 && date.Length > 0 ? 32f : 0) + (date.Length > 0 ? baseSize * 1.25f : 0);
         float pad = look switch { Look.Card => 72f, Look.Glow => 90f, Look.Minimal => 24f, _ => 60.000004f };
         // The 8-pixel floor keeps the bitmap valid when every string is empty and no content width
         // results.
         int w = Math.Max(8, (int)MathF.Ceiling(contentW + pad * 2));
-        int h = Math.Max(8, (int)MathF.Ceiling(lines + pad * 2));
+        int h = Math.Max(8, (int)MathF.Ceiling(contentH + pad * 2));
 
         using var bmp = new SKBitmap(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Premul));
         using var cv = new SKCanvas(bmp);
@@ -80,9 +79,9 @@ public static class ClockArt
             // The seconds baseline sits one seconds-font size (84) above the time baseline. The
             // seconds are also drawn at 75% of the time color's alpha.
             if (seconds.Length > 0) Text(seconds, x + wBig + 12, y - secF.Size, secF, 0f, color.WithAlpha((byte)(color.Alpha * 0.75f)));
-            y += (date.Length > 0 ? 32f : 0) + base_ * 1.1f;
+            y += (date.Length > 0 ? 32f : 0) + baseSize * 1.1f;
         }
-        else y = pad + base_;
+        else y = pad + baseSize;
         if (date.Length > 0)
         {
             float x2 = alignRight ? w - pad - wDate : pad;
@@ -96,11 +95,11 @@ public static class ClockArt
         return new RawImage(raw, w, h);
     }
 
-    static float M(SKFont f, string s) => f.MeasureText(s);
+    static float Measure(SKFont f, string s) => f.MeasureText(s);
     static void Draw(SKCanvas cv, string s, float x, float y, SKFont f, SKPaint p, float spacing)
     {
         if (spacing <= 0) { cv.DrawText(s, x, y, f, p); return; }
-        foreach (var ch in s) { var c = ch.ToString(); cv.DrawText(c, x, y, f, p); x += M(f, c) + spacing; }
+        foreach (var ch in s) { var c = ch.ToString(); cv.DrawText(c, x, y, f, p); x += Measure(f, c) + spacing; }
     }
     static SKTypeface Face(string family, SKFontStyleWeight weight, bool forceWeight = false)
     {

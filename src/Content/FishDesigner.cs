@@ -165,8 +165,8 @@ public static class FishDesigner
         // The mouth sits slightly below the centre line.
         float snoutY = cy + bodyH * (f.Special == 1 ? .05f : .08f);
         // Local shorthands so fins and the eye can sit on the body outline at any x.
-        float Btm(float v) => BottomY(v, bodyX0, maxX, bodyX1, cy, ped, bodyH, snoutY);
-        float Tpe(float cv) => TopY(cv, bodyX0, maxX, bodyX1, cy, ped, bodyH, snoutY);
+        float BottomAt(float x) => BottomY(x, bodyX0, maxX, bodyX1, cy, ped, bodyH, snoutY);
+        float TopAt(float x) => TopY(x, bodyX0, maxX, bodyX1, cy, ped, bodyH, snoutY);
 
         var profile = new SKPath();
         // The outline runs tail-top, deepest top, snout, deepest bottom, tail-bottom. Its top and
@@ -247,28 +247,28 @@ public static class FishDesigner
             var dorsal = new SKPath();
             // Endpoints sit slightly below the top edge so the fin root is hidden under the body
             // drawn later.
-            dorsal.MoveTo(startDx, Tpe(startDx) + bodyH * .06f);
+            dorsal.MoveTo(startDx, TopAt(startDx) + bodyH * .06f);
             if (f.Special == 3)
             {
                 // Special 3 sweeps the fin back past its start into a long trailing streamer, up
                 // to 62% of len behind startDx.
-                dorsal.CubicTo(startDx + len * .05f, Tpe(startDx) - dorH * 1.4f, startDx - len * .35f, Tpe(startDx) - dorH * 1.2f, startDx - len * .62f, Tpe(startDx) - dorH * .55f);
-                dorsal.CubicTo(startDx - len * .3f, Tpe(startDx) - dorH * .95f, startDx + len * .08f, Tpe(startDx) - dorH * .8f, endDx, Tpe(endDx) + bodyH * .04f);
+                dorsal.CubicTo(startDx + len * .05f, TopAt(startDx) - dorH * 1.4f, startDx - len * .35f, TopAt(startDx) - dorH * 1.2f, startDx - len * .62f, TopAt(startDx) - dorH * .55f);
+                dorsal.CubicTo(startDx - len * .3f, TopAt(startDx) - dorH * .95f, startDx + len * .08f, TopAt(startDx) - dorH * .8f, endDx, TopAt(endDx) + bodyH * .04f);
             }
             else if (f.Special == 1)
             {
-                dorsal.CubicTo(startDx + (endDx - startDx) * .25f, Tpe(startDx) - dorH * .9f,
-                    startDx + (endDx - startDx) * .45f, Tpe(startDx) - dorH * 1.05f,
-                    startDx + (endDx - startDx) * .42f, Tpe(startDx) - dorH * 1.1f);
-                dorsal.CubicTo(startDx + (endDx - startDx) * .55f, Tpe(endDx) - dorH * .6f,
-                    endDx - (endDx - startDx) * .1f, Tpe(endDx) - dorH * .1f, endDx, Tpe(endDx) + bodyH * .04f);
+                dorsal.CubicTo(startDx + (endDx - startDx) * .25f, TopAt(startDx) - dorH * .9f,
+                    startDx + (endDx - startDx) * .45f, TopAt(startDx) - dorH * 1.05f,
+                    startDx + (endDx - startDx) * .42f, TopAt(startDx) - dorH * 1.1f);
+                dorsal.CubicTo(startDx + (endDx - startDx) * .55f, TopAt(endDx) - dorH * .6f,
+                    endDx - (endDx - startDx) * .1f, TopAt(endDx) - dorH * .1f, endDx, TopAt(endDx) + bodyH * .04f);
             }
             else
             {
-                dorsal.CubicTo(startDx + (endDx - startDx) * .15f, Tpe(startDx) - dorH * .9f,
-                    startDx + (endDx - startDx) * .55f, Tpe(endDx) - dorH * 1.05f,
-                    endDx - (endDx - startDx) * .08f, Tpe(endDx) - dorH * .7f);
-                dorsal.QuadTo(endDx, Tpe(endDx) - dorH * .2f, endDx + len * .03f, Tpe(endDx) + bodyH * .06f);
+                dorsal.CubicTo(startDx + (endDx - startDx) * .15f, TopAt(startDx) - dorH * .9f,
+                    startDx + (endDx - startDx) * .55f, TopAt(endDx) - dorH * 1.05f,
+                    endDx - (endDx - startDx) * .08f, TopAt(endDx) - dorH * .7f);
+                dorsal.QuadTo(endDx, TopAt(endDx) - dorH * .2f, endDx + len * .03f, TopAt(endDx) + bodyH * .06f);
             }
             dorsal.Close();
             // Near-zero height skips the fin, though its path is still built.
@@ -283,18 +283,18 @@ public static class FishDesigner
                 float anh = bodyH * (.1f + .45f * f.AnalSize);
                 var anal = new SKPath();
                 // Endpoints sit slightly above the bottom edge so the body covers the root.
-                anal.MoveTo(ax1, Btm(ax1) - bodyH * .05f);
+                anal.MoveTo(ax1, BottomAt(ax1) - bodyH * .05f);
                 if (f.Special == 3)
-                    anal.CubicTo(ax1 - len * .05f, Btm(ax1) + anh * 1.2f, ax0 - len * .05f, Btm(ax0) + anh * 1.0f, ax0 - len * .02f, Btm(ax0) + anh * .5f);
+                    anal.CubicTo(ax1 - len * .05f, BottomAt(ax1) + anh * 1.2f, ax0 - len * .05f, BottomAt(ax0) + anh * 1.0f, ax0 - len * .02f, BottomAt(ax0) + anh * .5f);
                 else
-                    anal.CubicTo(ax1 - (ax1 - ax0) * .25f, Btm(ax1) + anh * 1.05f, ax0 + (ax1 - ax0) * .2f, Btm(ax0) + anh * .9f, ax0 - len * .02f, Btm(ax0) + anh * .2f);
-                anal.LineTo(ax0 + len * .02f, Btm(ax0) - bodyH * .03f);
+                    anal.CubicTo(ax1 - (ax1 - ax0) * .25f, BottomAt(ax1) + anh * 1.05f, ax0 + (ax1 - ax0) * .2f, BottomAt(ax0) + anh * .9f, ax0 - len * .02f, BottomAt(ax0) + anh * .2f);
+                anal.LineTo(ax0 + len * .02f, BottomAt(ax0) - bodyH * .03f);
                 anal.Close();
                 PaintFin(s, anal, f.Special == 3 ? patC : fin, body, new SKPoint((ax0 + ax1) / 2, cy), rnd, 1f);
             }
 
             // ----- Pectoral -----
-            float pdx = bodyX0 + len * .62f, pdy = Btm(pdx);
+            float pdx = bodyX0 + len * .62f, pdy = BottomAt(pdx);
             // Example: PectoralSize .4 with bodyH 200 gives 200 * .25 * .9 = 45 px.
             float pr = bodyH * .25f * (.5f + f.PectoralSize);
             var pect = new SKPath();
@@ -436,7 +436,7 @@ public static class FishDesigner
             float ex = bodyX1 - snout - er * (f.Special == 3 ? 1.2f : .6f) - len * .01f;
             // The eye sits 45% of the way down from the top edge toward the centre line. The
             // whale's eye is instead placed below the centre.
-            float ey = Tpe(ex) + (cy - Tpe(ex)) * .45f;
+            float ey = TopAt(ex) + (cy - TopAt(ex)) * .45f;
             if (f.Special == 2) ey = cy + bodyH * .12f;
             using (var p = new SKPaint { IsAntialias = true })
             {
@@ -639,7 +639,7 @@ public static class FishDesigner
                 }
                 // Applies only when the Name is exactly "Silverside". It darkens the back with a
                 // gradient fading out by the centre line.
-                if (f.Pattern == 2 && f.SecondColor != null && f.Name == "Silverside")
+                if (f.SecondColor != null && f.Name == "Silverside")
                 {
                     p.Color = second.WithAlpha(150);
                     p.Shader = SKShader.CreateLinearGradient(new SKPoint(0, cy - h / 2), new SKPoint(0, cy),

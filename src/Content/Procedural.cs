@@ -40,25 +40,25 @@ public static class Procedural
         var md=Icosphere(subdiv); var r=new Random(seed);
         var sc=new Vector3(1f+(float)r.NextDouble()*0.6f,0.55f+(float)r.NextDouble()*0.35f,0.8f+(float)r.NextDouble()*0.5f);
         var off=new Vector3((float)r.NextDouble()*50,(float)r.NextDouble()*50,(float)r.NextDouble()*50);
-        float minR=float.MaxValue; var radii=new float[md.V.Count];
+        float minY=float.MaxValue; var radii=new float[md.V.Count];
         for(int i=0;i<md.V.Count;i++){var vt=md.V[i];var p=vt.Pos;
             float big=Noise.Fbm3(p*1.4f+off,4,seed),mid=Noise.Fbm3(p*5.5f+off*1.3f,3,seed+7),faceting=MathF.Pow(MathF.Abs(Noise.Fbm3(p*3.2f+off*0.7f,3,seed+3)-0.5f)*2,0.6f);
             float micro=subdiv>=4?(Noise.Fbm3(p*11f+off*2.1f,2,seed+11)-0.5f)*(subdiv>=5?0.05f:0.035f):0;
             // Terracing runs only at subdivision 4 and up. The integer part of big × 3.3 sets the
             // step, and a smoothstep over the fraction's 0.3–0.7 window rounds each edge. Each
             // level adds 0.01 to the radius.
-            float sc256=big*0.55f*6; float st=Math.Clamp((sc256-MathF.Floor(sc256)-0.3f)/0.4f,0,1); float step=subdiv>=4?(MathF.Floor(sc256)+st*st*(3-2*st))/6*0.06f:0;
+            float terrace=big*0.55f*6; float st=Math.Clamp((terrace-MathF.Floor(terrace)-0.3f)/0.4f,0,1); float step=subdiv>=4?(MathF.Floor(terrace)+st*st*(3-2*st))/6*0.06f:0;
             // The unscaled radius is stored for exposure shading. Only the scaled position moves,
-            // and minR tracks the lowest Y.
-            var np=p*((radii[i]=0.62f+big*0.55f*0.92f+step+mid*0.12f-(1-faceting)*0.08f+micro)*sc); vt.Pos=np;md.V[i]=vt; minR=MathF.Min(minR,np.Y);}
+            // and minY tracks the lowest Y.
+            var np=p*((radii[i]=0.62f+big*0.55f*0.92f+step+mid*0.12f-(1-faceting)*0.08f+micro)*sc); vt.Pos=np;md.V[i]=vt; minY=MathF.Min(minY,np.Y);}
         // Vertices below the foot keep only a quarter of their depth, which flattens the base. The
         // shift then puts the foot at y = 0.05, so the lowest point ends at 0.05 - 0.25 × 0.25 =
         // -0.0125, just under the seabed.
-        for(int i=0;i<md.V.Count;i++){var v=md.V[i];var foot=minR+0.25f;if(v.Pos.Y<foot)v.Pos.Y=foot+(v.Pos.Y-foot)*0.25f;v.Pos.Y-=foot-0.05f;md.V[i]=v;}
+        for(int i=0;i<md.V.Count;i++){var v=md.V[i];var foot=minY+0.25f;if(v.Pos.Y<foot)v.Pos.Y=foot+(v.Pos.Y-foot)*0.25f;v.Pos.Y-=foot-0.05f;md.V[i]=v;}
         md.RecalcNormals(); float meanR=radii.Average();
         // A vertex at the mean radius gets exposure 0.75, and each 0.1 above the mean adds 0.35,
         // clamped to 0.35–1. The height term reaches 1 at y ≥ 0.5625.
-        for(int i=0;i<md.V.Count;i++){var v=md.V[i];float exposure=Math.Clamp((radii[i]-meanR)*3.5f+0.75f,0.35f,1f);float height=Math.Clamp(0.55f+v.Pos.Y*0.8f,0.55f,1f);float tintVary=0.92f+(float)r.NextDouble()*0;v.Col=new Vector4(tintVary,tintVary*0.97f,tintVary*0.92f,exposure*height);
+        for(int i=0;i<md.V.Count;i++){var v=md.V[i];float exposure=Math.Clamp((radii[i]-meanR)*3.5f+0.75f,0.35f,1f);float height=Math.Clamp(0.55f+v.Pos.Y*0.8f,0.55f,1f);float tintVary=0.92f;v.Col=new Vector4(tintVary,tintVary*0.97f,tintVary*0.92f,exposure*height);
             md.V[i]=v;}
         return md;
     }

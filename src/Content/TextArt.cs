@@ -88,7 +88,7 @@ public static class TextArt
         var ink = new List<Vector2>();
         // The step is chosen for about 20k samples. Example: 2000x500 is 1M pixels, /20000 = 50,
         // sqrt gives a step of 7.
-        int step = Math.Max(1, (int)MathF.Sqrt(mask.W * mask.H / 20000f)); // ~20k grid samples
+        int step = Math.Max(1, (int)MathF.Sqrt(mask.W * mask.H / 20000f));
         for (int y = 0; y < mask.H; y += step)
             for (int x = 0; x < mask.W; x += step)
                 if (mask.Bgra[(y * mask.W + x) * 4 + 2] > 140)
@@ -114,7 +114,7 @@ public static class TextArt
             {
                 // X is scaled by the aspect ratio because the coordinates are normalised 0..1 on
                 // both axes.
-                var d = ink[i] - last; d.X *= aspect; // distance in panel-proportional space
+                var d = ink[i] - last; d.X *= aspect;
                 float d2 = d.LengthSquared();
                 if (d2 < mind[i]) mind[i] = d2;
                 if (mind[i] > bestD) { bestD = mind[i]; best = i; }
