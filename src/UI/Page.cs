@@ -13,7 +13,7 @@ public sealed class Page : Panel
     public static int NextWidth = 800;
 
     private const int Pad = 28, LabelWidth = 200, RowHeight = 34, Gap = 8;
-    private float _k = 1f;      // the scale applied to the page so far
+    private float _appliedScale = 1f;      // the scale applied to the page so far
 
     /// <summary>Top of the next row, in 96-dpi pixels.</summary>
     public int Y { get; set; } = 18;
@@ -24,7 +24,7 @@ public sealed class Page : Panel
         BackColor = Theme.Panel; ForeColor = Theme.Text; Font = Theme.Body;
     }
 
-    private int RowWidth => (int)(DisplayRectangle.Width / _k) - 2 * Pad;     // the width inside the scroll bar
+    private int RowWidth => (int)(DisplayRectangle.Width / _appliedScale) - 2 * Pad;     // the width inside the scroll bar
 
     public void Header(string title, string? subtitle = null)
     {
@@ -91,7 +91,7 @@ public sealed class Page : Panel
     {
         c.Bounds = new Rectangle(x, Y, w, h);
         if (c.Height < h) c.Top += (h - c.Height) / 2;     // fixed-height controls sit mid-row
-        if (_k != 1f) c.Scale(new SizeF(_k, _k));
+        if (_appliedScale != 1f) c.Scale(new SizeF(_appliedScale, _appliedScale));
         c.Top += AutoScrollPosition.Y;
         if (stretch) c.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         Controls.Add(c);
@@ -99,7 +99,7 @@ public sealed class Page : Panel
 
     protected override void ScaleControl(SizeF factor, BoundsSpecified specified)
     {
-        _k *= factor.Height;
+        _appliedScale *= factor.Height;
         base.ScaleControl(factor, specified);
     }
 }

@@ -352,11 +352,11 @@ public sealed class SettingsForm : Form
         if (_previewHolder == null || ClientSize.Height <= 0) return;
         // Give the running show as much height as fits, without eating the settings: it grows to
         // 30% of the window height and stops between 150 and 270 px.
-        int grow = Math.Clamp((int)(ClientSize.Height * 0.30f), Theme.Px(150), Theme.Px(270));
+        int previewHeight = Math.Clamp((int)(ClientSize.Height * 0.30f), Theme.Px(150), Theme.Px(270));
         // This skips the assignment when nothing changed, so docking doesn't relayout on every
         // resize.
-        if (_previewHolder.Height == grow) return;
-        _previewHolder.Height = grow;
+        if (_previewHolder.Height == previewHeight) return;
+        _previewHolder.Height = previewHeight;
     }
 
     /// <summary>Show a short message in the bottom bar for four seconds.</summary>
@@ -436,15 +436,15 @@ public sealed class SettingsForm : Form
     private void OnlineSection(Page page)
     {
         var o = Online.Current;
-        bool has = Online.UpdateAvailable;
+        bool hasUpdate = Online.UpdateAvailable;
         // A message shows even with no update to offer.
-        if (o.Note.Trim().Length == 0 && !has) return;
+        if (o.Note.Trim().Length == 0 && !hasUpdate) return;
         if (o.Note.Trim().Length > 0)
         {
             page.Section("From Valdaro");
             page.LinkNote(o.Note.Trim());
         }
-        if (!has) return;
+        if (!hasUpdate) return;
 
         page.Section("Version " + o.LatestVersion + " is ready");
         page.Note((o.ReleaseNotes.Trim().Length > 0 ? o.ReleaseNotes.Trim() + "\n" : "") +
@@ -878,7 +878,7 @@ public sealed class SettingsForm : Form
         bool installed = Installer.IsInstalled();
         saverState = page.NoteLabel("");
         UpdateSaverState(installed);
-        p_Toggle(page, "Use Ultra Aquarium as my screensaver", installed, v =>
+        PlainToggle(page, "Use Ultra Aquarium as my screensaver", installed, v =>
         {
             try
             {
@@ -903,7 +903,7 @@ public sealed class SettingsForm : Form
 
         page.Section("Live wallpaper");
         page.Note("The reef runs behind your desktop icons and pauses by itself while a full-screen app or game is in front. While it runs there's a fish icon by the clock with quick controls.");
-        p_Toggle(page, "Live wallpaper on", Wallpaper.IsRunning(), v =>
+        PlainToggle(page, "Live wallpaper on", Wallpaper.IsRunning(), v =>
         {
             if (v) { Commit(); RunSelf("/wallpaper"); return; }
             Wallpaper.StopAll();
@@ -916,7 +916,6 @@ public sealed class SettingsForm : Form
         // drift is assigned just below. The toggle only dereferences it when the user clicks, so
         // the null-forgiving operator holds by then.
         T(page, "Gentle camera movement", _s.CameraDrift, v => { _s.CameraDrift = v; drift!.Enabled = v; }, true);
-        // enabled state set below via drift.Enabled on the next line
         drift = S(page, "Movement amount", 0.1f, 1f, _s.CameraDriftAmount, v => _s.CameraDriftAmount = v,
                   v => v < .35f ? $"Barely there {v * 100:0}%" : v < .7f ? $"Subtle {v * 100:0}%" : $"Noticeable {v * 100:0}%");
         drift.Enabled = _s.CameraDrift;
@@ -927,7 +926,7 @@ public sealed class SettingsForm : Form
     }
 
     /// <summary>A toggle row that doesn't restart the preview.</summary>
-    private static Toggle p_Toggle(Page p, string text, bool value, Action<bool> act)
+    private static Toggle PlainToggle(Page p, string text, bool value, Action<bool> act)
     {
         var row = p.Row(null, new Toggle(text)); row.Checked = value;
         row.Changed += v => { act(v); };
@@ -1060,7 +1059,7 @@ public sealed class SettingsForm : Form
 
         var preview = page.Row<PictureBox>(null, new PictureBox { BackColor = Color.FromArgb(10, 40, 60), SizeMode = PictureBoxSizeMode.Zoom }, height: 190);
         // Everything added after this Y belongs to the editor and is replaced on each selection.
-        int editorTop = page.Y;                 // where the editor begins; rebuilt from here on each selection
+        int editorTop = page.Y;
 
         redraw.Tick += (_, _) => { redraw.Stop(); if (redrawFish != null) ShowFish(redrawFish); };
         list.SelectedIndexChanged += (_, _) => { if (list.SelectedIndex >= 0 && list.SelectedIndex < _s.MyFish.Count) BuildEditor(_s.MyFish[list.SelectedIndex]); };
@@ -1242,9 +1241,9 @@ public sealed class SettingsForm : Form
             bool hot = (e.State & System.Windows.Forms.DrawItemState.Selected) != 0;
             // The closed box face is drawn with the edit state. There, the name gets a fixed 45%
             // of the width and no highlight.
-            bool disabled = (e.State & System.Windows.Forms.DrawItemState.ComboBoxEdit) != 0;   // closed box face, no chevron
-            using (var bg = new System.Drawing.SolidBrush(hot && !disabled ? Theme.Accent : Theme.PanelHi)) e.Graphics.FillRectangle(bg, e.Bounds);
-            var fg = hot && !disabled ? Theme.Bg : Theme.Text;
+            bool editFace = (e.State & System.Windows.Forms.DrawItemState.ComboBoxEdit) != 0;   // closed box face, no chevron
+            using (var bg = new System.Drawing.SolidBrush(hot && !editFace ? Theme.Accent : Theme.PanelHi)) e.Graphics.FillRectangle(bg, e.Bounds);
+            var fg = hot && !editFace ? Theme.Bg : Theme.Text;
             if (name.StartsWith("─"))            // the dropdown's divider between shortcuts and all fonts
             {
                 using var pen = new System.Drawing.Pen(Theme.Sub);
@@ -1254,7 +1253,7 @@ public sealed class SettingsForm : Form
             }
             // In the open list, the name column is capped at 230 px (scaled) so the sample gets
             // the rest.
-            int split = disabled ? e.Bounds.Width * 45 / 100 : Math.Min(Theme.Px(230), e.Bounds.Width * 45 / 100);
+            int split = editFace ? e.Bounds.Width * 45 / 100 : Math.Min(Theme.Px(230), e.Bounds.Width * 45 / 100);
             var nameRect = new Rectangle(e.Bounds.Left + Theme.Px(6), e.Bounds.Top, split - Theme.Px(10), e.Bounds.Height);
             System.Windows.Forms.TextRenderer.DrawText(e.Graphics, name, cb.Font, nameRect, fg,
                 System.Windows.Forms.TextFormatFlags.VerticalCenter | System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.EndEllipsis);
@@ -1264,7 +1263,7 @@ public sealed class SettingsForm : Form
             {
                 var sampleRect = new Rectangle(e.Bounds.Left + split, e.Bounds.Top, e.Bounds.Width - split - 4, e.Bounds.Height);
                 System.Windows.Forms.TextRenderer.DrawText(e.Graphics, "Ultra Aquarium 12:45", sampleFont, sampleRect,
-                    hot && !disabled ? fg : Theme.Accent,
+                    hot && !editFace ? fg : Theme.Accent,
                     System.Windows.Forms.TextFormatFlags.VerticalCenter | System.Windows.Forms.TextFormatFlags.SingleLine | System.Windows.Forms.TextFormatFlags.NoPrefix | System.Windows.Forms.TextFormatFlags.EndEllipsis);
             }
         };
@@ -1403,10 +1402,10 @@ public sealed class SettingsForm : Form
         T(page, "Also play while the screensaver is running", _s.SoundInScreensaver, v => _s.SoundInScreensaver = v, false);
         S(page, "Volume", 0f, 1f, _s.Volume, v => _s.Volume = v, Pct, 0f, false);
         var listen = new FlatBtn("▶  Listen for 6 seconds", false); listen.Width = 220;
-        var test = page.Row(null, listen);
-        test.Click += async (_, _) =>
+        page.Row(null, listen);
+        listen.Click += async (_, _) =>
         {
-            test.Enabled = false;
+            listen.Enabled = false;
             try
             {
                 using (var sound = new Ambience(_s.Volume))
@@ -1419,7 +1418,7 @@ public sealed class SettingsForm : Form
                 }
             }
             catch (Exception ex) { MessageBox.Show(this, "Sound isn't available: " + ex.Message, "Ultra Aquarium"); }
-            test.Enabled = true;
+            listen.Enabled = true;
         };
         return page;
     }

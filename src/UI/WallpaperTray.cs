@@ -81,7 +81,7 @@ public sealed class WallpaperTray : IDisposable
                 // Application.Run pumps messages.
                 if (!string.IsNullOrEmpty(test)) SelfTest(test);
 
-                { System.Windows.Forms.Application.Run(_ctx); }
+                Application.Run(_ctx);
                 // Reached only after the loop exits, so the icon is hidden and freed on the thread
                 // that created it.
                 _icon.Visible = false;
