@@ -67,16 +67,16 @@ public static partial class Win32
         return proc != null ? proc(h, msg, wParam, lParam) : DefWindowProcW(h, msg, wParam, lParam);
     }
 
-    private static bool Place(nint h, int x, int y, int w, int hh)
+    private static bool Place(nint h, int x, int y, int width, int height)
     {
         bool resized;
         lock (s_gate)
         {
             if (!s_windows.TryGetValue(h, out var win)) return false;
-            resized = win.Rect.Width != w || win.Rect.Height != hh;
-            win.Rect = new RECT { Left = x, Top = y, Right = x + w, Bottom = y + hh };
+            resized = win.Rect.Width != width || win.Rect.Height != height;
+            win.Rect = new RECT { Left = x, Top = y, Right = x + width, Bottom = y + height };
         }
-        if (resized) Send(h, WM_SIZE, 0, (hh << 16) | (w & 0xFFFF));
+        if (resized) Send(h, WM_SIZE, 0, (height << 16) | (width & 0xFFFF));
         return true;
     }
 
@@ -149,8 +149,8 @@ public static partial class Win32
     /// <summary>Windows here have no frame, so the client rectangle is the window's.</summary>
     public static bool AdjustWindowRectEx(ref RECT r, int style, bool menu, int exStyle) => true;
 
-    public static bool MoveWindow(nint h, int x, int y, int w, int hh, bool repaint) => Place(h, x, y, w, hh);
-    public static bool SetWindowPos(nint h, nint after, int x, int y, int w, int hh, uint flags) => Place(h, x, y, w, hh);
+    public static bool MoveWindow(nint h, int x, int y, int width, int height, bool repaint) => Place(h, x, y, width, height);
+    public static bool SetWindowPos(nint h, nint after, int x, int y, int width, int height, uint flags) => Place(h, x, y, width, height);
 
     public static bool ScreenToClient(nint h, ref POINT p)
     {
